@@ -1,0 +1,207 @@
+using System;
+
+namespace ZalveRia {
+/// <summary>
+/// Saved home-life state; LifeRules.Validate enforces the ranges for these fields.
+/// </summary>
+public sealed class LifeState {
+    public int NightClues;
+    public int NightQuests;
+    public int NightDecorOwned;
+    public int NightDecorPlaced;
+    public int NightDecorAvailable = 7;
+    public int[] NightDecorPrices = new int[] { 8, 12, 16 };
+    public int NightStarter;
+    public long NightRuns;
+    public int NightNode = -1;
+    public int NightChoice = -1;
+    public int NightGift = -1;
+    public int NightFirstChoice = -1;
+    public int NightFirstGift = -1;
+    public string NightDay = "";
+    public int KeptMemories;
+    public int StoryStarter;
+    public long StoryRuns;
+    public int FelixMode;
+    public int RaviMode;
+    public int SnackKind;
+    public int LastMoment;
+    public bool HomeVisible;
+    public int OfferedSnack;
+    public bool QuietAnimations;
+    public bool Spontaneous = true;
+    public bool PinFelix;
+    public bool PinRavi;
+    public bool CookieWaiting;
+    public long RoomVisits;
+    public int[] RoomX = new int[] { 7880, 5488, 8976, 9617 };
+    public int[] RoomY = new int[] { 7333, 4952, 5381, 4143 };
+    public string[] KeptDays = new string[5];
+    public int StoryNode = -1;
+    public int StorySeat = -1, StoryPlan = -1;
+    public int StoryFirstSeat = -1, StoryFirstPlan = -1;
+    public string StoryDay = "";
+    public long[] MomentCounts = new long[10];
+    public long[] SnackCounts = new long[3];
+    public long[] OutfitCounts = new long[12];
+    public int HomeOwned = 1;
+    public int HomePlaced = 1;
+    public int HomeAvailable = 15;
+    public int HomeX = 700, HomeY = 9000, HomeSize = 100;
+    public int[] HomePrices = new int[] { 0, 45, 60, 30 };
+    public int FelixSize = 100, RaviSize = 100;
+    public int FelixAnchorX = 2500, FelixAnchorY = 8500;
+    public int RaviAnchorX = 6500, RaviAnchorY = 8500;
+    public bool Routines = true;
+    public bool LampOn = true;
+    public int EventOwned = 7;
+    public int EventAvailable = 255;
+    public int CandyDailyReward = 5;
+    public int GameTokenCursor;
+    public long[] GamePlays = new long[4];
+    public long[] GameBest = new long[4];
+    public long Candy;
+    public long CandyEarned;
+    public long CandySpent;
+    public long GamesCompleted;
+    public int[] EventPrices = new int[] { 0, 0, 0, 12, 18, 20, 24, 28 };
+    public string LastCandyDay = "";
+    public int FelixCostume;
+    public int RaviCostume;
+    public bool HalloweenEnabled;
+    public int EventMood;
+    public string[] RecentGameTokens = new string[8];
+    public LifeState Copy()
+    {
+        // MemberwiseClone shares arrays, so every array field is cloned here; a new array field
+        // must be added to this list or the copy will alias it.
+        LifeState copy = (LifeState)MemberwiseClone(); copy.NightDecorPrices = (int[])NightDecorPrices.Clone(); copy.RoomX = (int[])RoomX.Clone(); copy.RoomY = (int[])RoomY.Clone(); copy.KeptDays = (string[])KeptDays.Clone(); copy.MomentCounts = (long[])MomentCounts.Clone(); copy.SnackCounts = (long[])SnackCounts.Clone(); copy.OutfitCounts = (long[])OutfitCounts.Clone(); copy.HomePrices = (int[])HomePrices.Clone(); copy.GamePlays = (long[])GamePlays.Clone(); copy.GameBest=(long[])GameBest.Clone(); copy.EventPrices=(int[])EventPrices.Clone(); copy.RecentGameTokens=(string[])RecentGameTokens.Clone(); return copy;
+    }
+}
+
+internal static class LifeRules {
+    internal static readonly string[] Modes = { "Automatic", "Playful", "Sleepy", "Shy", "Content" };
+    internal static readonly string[] LevelNames = { "New company", "Getting cozy", "Close company", "Safe together", "Home with you" };
+    internal static readonly int[] Thresholds = { 0, 5, 15, 30, 60 };
+    internal static readonly string[] MomentNames = { "Meet up + wave", "Share a cookie", "Sit together", "Nap together", "A little hug", "Little conversations", "Listen together", "Hold paws", "A little nuzzle", "Sleepy shoulder lean" };
+    internal static readonly string[] SnackNames = { "Chocolate chip cookie", "Honey cookie", "Berry cookie" };
+    internal static readonly string[] OutfitKeys = { "classic", "cozy", "cloud", "rain", "hoodie", "starry" };
+    internal static readonly string[] OutfitNames = { "Classic", "Cozy Knit", "Cloud Pajamas", "Rainy Day", "Oversized Hoodie", "Starlight Pajamas" };
+    internal static readonly string[] HomeKeys = { "rug", "beanbag", "bed", "lamp" };
+    internal static readonly string[] HomeNames = { "Cloud rug", "Soft beanbag", "Little shared bed", "Moon lamp" };
+    internal static readonly string[] RoutineNames = { "At home", "Cookies on the table", "A blanket for you", "Let me fix that", "I saved your seat", "Tucked in together", "Roll a ball", "Share a plushie" };
+    /// <summary>
+    /// Returns a level from 1 to 5. For example, 15 completed moments reaches Thresholds[2] and
+    /// gives level 3.
+    /// </summary>
+    internal static int Level(long completed) {
+        int l=1; for(int i=1;i<5;i++) if(completed>=Thresholds[i]) l=i+1; return l;
+    }
+    /// <summary>
+    /// Moments 8, 9 and 10 need levels 2, 3 and 4; all others are open from level 1.
+    /// </summary>
+    internal static int Required(int moment) { return moment == 10 ? 4 : moment == 9 ? 3 : moment == 8 ? 2 : 1; }
+    internal static bool Unlocked(long completed, int moment) { return moment >= 1 && moment <= 10 && Level(completed) >= Required(moment); }
+    internal static void Validate(LifeState s) {
+        // HomeOwned must keep bit 0 set, and HomePlaced may only use owned bits. For example,
+        // owned 5 and placed 4 passes, while placed 2 throws.
+        if (s == null || s.FelixMode < 0 || s.FelixMode > 4 || s.RaviMode < 0 || s.RaviMode > 4 ||
+            s.SnackKind < 0 || s.SnackKind > 2 || s.LastMoment < 0 || s.LastMoment > 10 ||
+            s.HomeOwned < 1 || s.HomeOwned > 15 || (s.HomeOwned & 1) == 0 ||
+            s.HomePlaced < 0 || s.HomePlaced > 15 || (s.HomePlaced & ~s.HomeOwned) != 0 || s.HomeAvailable < 0 || s.HomeAvailable > 15 ||
+            s.HomeX < 0 || s.HomeX > 10000 || s.HomeY < 0 || s.HomeY > 10000 || s.HomeSize < 70 || s.HomeSize > 140 || s.HomePrices == null || s.HomePrices.Length != 4) throw new ArgumentException("Check the saved moods and home corner.");
+        if (s.FelixSize < 60 || s.FelixSize > 140 || s.RaviSize < 60 || s.RaviSize > 140 ||
+            s.FelixAnchorX < 0 || s.FelixAnchorX > 10000 || s.FelixAnchorY < 0 || s.FelixAnchorY > 10000 ||
+            s.RaviAnchorX < 0 || s.RaviAnchorX > 10000 || s.RaviAnchorY < 0 || s.RaviAnchorY > 10000 ||
+            s.OfferedSnack < 0 || s.OfferedSnack > 2 || s.RoomVisits < 0 || s.RoomVisits > 1000000000000L) throw new ArgumentException("Check their comfort and room settings.");
+        FestivalRules.Validate(s);
+        HomeLifeRules.Validate(s);
+        NightRules.Validate(s);
+        // Outfit counts hold 12 entries: six per character, indexed as who*6 plus the outfit.
+        Counts(s.MomentCounts, 10); Counts(s.SnackCounts, 3); Counts(s.OutfitCounts, 12);
+        foreach (int p in s.HomePrices) if (p < 0 || p > 1000000) throw new ArgumentException("Home prices must be between 0 and 1,000,000.");
+    }
+    private static void Counts(long[] values, int length) { if (values == null || values.Length != length) throw new ArgumentException("Check the saved preferences."); foreach (long v in values) if (v < 0 || v > 1000000000000L) throw new ArgumentException("A preference count is invalid."); }
+    internal static void Record(LifeState s,int moment,int snack) { s.LastMoment=moment; s.MomentCounts[moment-1]=Math.Min(1000000000000L,s.MomentCounts[moment-1]+1); if(moment==2)s.SnackCounts[snack]=Math.Min(1000000000000L,s.SnackCounts[snack]+1); }
+    internal static void RecordOutfit(LifeState s,int who,string key) { int n=Array.IndexOf(OutfitKeys,key); if(n>=0){int i=who*6+n;s.OutfitCounts[i]=Math.Min(1000000000000L,s.OutfitCounts[i]+1);} }
+    /// <summary>
+    /// Ties keep the index given by tie, because only a strictly larger count replaces it. Returns
+    /// -1 until the counts in the range add up to at least 3.
+    /// </summary>
+    private static int Favorite(long[] values,int offset,int count,int tie) { long total=0,best=values[offset+tie];int index=tie;for(int i=0;i<count;i++){total=Math.Min(1000000000000L,total+values[offset+i]); if(values[offset+i]>best){best=values[offset+i];index=i;}} return total>=3?index:-1; }
+    internal static int FavoriteSnack(LifeState s,int who){return Favorite(s.SnackCounts,0,3,who==0?1:0);}
+    /// <summary>
+    /// Moment counts are zero-based, but moment ids start at 1.
+    /// </summary>
+    internal static int FavoriteActivity(LifeState s,int who){int i=Favorite(s.MomentCounts,0,10,who==0?4:5);return i<0?-1:i+1;}
+    internal static int FavoriteOutfit(LifeState s, int who) { return Favorite(s.OutfitCounts, who * 6, 6, who == 0 ? 1 : 2); }
+    /// <summary>
+    /// A chosen mode other than 0 (Automatic) always wins. Otherwise night hours or a sleep moment
+    /// give 2, and the order of the checks below sets the priority.
+    /// </summary>
+    internal static int Mood(LifeState s,int who,int hour,long completed) {
+        int selected=who==0?s.FelixMode:s.RaviMode;
+        if(selected!=0)return selected;
+        if(hour>=22||hour<7||s.LastMoment==4||s.LastMoment==10)return 2;
+        if(who==0&&(s.LastMoment==8||s.LastMoment==9))return 3;
+        if(s.LastMoment==2||s.LastMoment==5||s.LastMoment==9)return 4;
+        // The offset makes the two characters cycle differently. For example, with completed=3
+        // Ravi gets (3+2)%5=0 and is mood 1, while Felix gets 4.
+        return (completed+(who==0?0:2))%5==0?1:4;
+    }
+    internal static double AffectionLean(int id,int who){return id==10?who==0?11:0:id==9?(who==0?9.5:-9.5):id==8?0:(who==0?7:-7);}    internal static double AffectionShift(int id,int who){return who==0?(id==10?-30:id==9?-27:id==8?0:-22):0;}
+    internal static double Speed(int mood) { switch (mood) { case 3: return .8; case 2: return .55; case 1: return 1.12; default: return .9; } }
+    internal static double[] HomeBounds(double left,double top,double right,double bottom,double width,double height,int x,int y) { double w=Math.Min(Math.Max(1,right-left),Math.Max(1,width)),h=Math.Min(Math.Max(1,bottom-top),Math.Max(1,height)); return new double[]{left+Math.Max(0,right-left-w)*x/10000,top+Math.Max(0,bottom-top-h)*y/10000,w,h}; }
+    internal static int Pick(LifeState s,long completed,int felixMood,int raviMood,int roll,int last) {
+        int[] weight=new int[10]; int total=0;
+        // Moments that are locked, the last one played, and ids 8 and above when Spontaneous is
+        // off get weight 0.
+        for(int i=0;i<10;i++){ int id=i+1; if(!Unlocked(completed,id)||id==last||(!s.Spontaneous&&id>=8))continue;
+            int w=2;
+            if(felixMood==2||raviMood==2)if(id==4||id==10)w+=5;
+            if(felixMood==1&&(id==1||id==2||id==8))w+=4;
+            if(felixMood==3||raviMood==3)if(id==3||id==9)w+=4;
+            if(felixMood==4)if(id==5||id==6||id==7)w+=3;
+            weight[i]=w;total+=w;
+        }
+        // The roll is cast to uint so that a negative roll still gives a valid index. If every
+        // moment is excluded, total is 0 and the modulo throws.
+        int spin=(int)((uint)roll%(uint)total);
+        for(int i=0;i<10;i++){if(spin<weight[i])return i+1;spin-=weight[i];}
+        return 1;
+    }
+    /// <summary>
+    /// Gives a short stretch pulse once every 32 seconds, peaking at 16; the offset of 9 seconds
+    /// keeps the two characters out of step.
+    /// </summary>
+    internal static double Stretch(double seconds,int who,bool quiet) { if(quiet)return 0; double phase=(seconds+who*9)%32; return Math.Max(0,1-Math.Abs(phase-16)/1.4); }
+    internal static int RoutineMoment(int kind) { return kind==2||kind==5?4:kind==1?2:kind==4||kind==7?3:kind==3?6:kind==6?1:0; }
+    internal static int RoutinePick(LifeState h, int hour, int roll) {
+        if (h.CookieWaiting) return 1;
+        // At night, placed home bit 4 forces kind 2. If that bit is not placed, the roll below
+        // decides as usual.
+        if (hour >= 21 || hour < 7) { if((h.HomePlaced & 4)!=0)return 2; }
+        switch ((int)((uint)roll % 5u)) { case 4: return 7; case 3: return 6; case 0: return (h.HomePlaced & 4)!=0 ? 2 : 4; case 1: return 3; default: return 4; }
+    }
+    internal static string[] RoutineLines(LifeState h, int kind) {
+        if (kind == 6) return new string[] { "Ready? I will roll it to you!", "I have it. Back to you, Felix.", "One more little pass?", "As many as you like. :3" };
+        if (kind == 7) return new string[] { "Our plushie looked a little lonely.", "Then it can sit between us.", "A hug for you, and one for me.", "There is room for all three. :3" };
+        if (kind == 1) return new string[] { "Someone left cookies on the table!", FavoriteSnack(h, 1) == h.OfferedSnack ? "My favorite. Shall we share?" : "One for you, one for me.", "I saved you the bigger half.", "Then I will stay for another minute." };
+        if (kind == 2) return new string[] { "You looked a little sleepy.", "You brought the blanket?", "Of course. Move over a little.", "There. Much warmer together." };
+        if (kind == 3) return new string[] { "Hold still. Your collar is crooked.", "Is it? I was busy looking at you.", "There. Perfect again.", "You noticed the smallest thing. :3" };
+        if (kind == 4) return new string[] { "I saved this spot for you, Ravi.", "You knew I would come back?", "I hoped you would.", "Then this is my favorite seat." };
+        return new string[] { "All tucked in?", "Only if you stay beside me.", "I am right here.", "Goodnight, Felix. :3" };
+    }
+    internal static string PreferenceSummary(LifeState s,int who) {
+        int snack=FavoriteSnack(s,who),activity=FavoriteActivity(s,who),outfit=FavoriteOutfit(s,who);
+        return "Snack: "+(snack<0?"still learning — share 3 cookies":SnackNames[snack])+"\r\nActivity: "+(activity<0?"still learning — finish 3 moments":MomentNames[activity-1])+"\r\nOutfit: "+(outfit<0?"still learning — choose 3 looks":OutfitNames[outfit]);
+    }
+    internal static string[] FamiliarLines(LifeState s,int moment) {
+        if(moment==2){int fav=FavoriteSnack(s,0),ravi=FavoriteSnack(s,1);
+            return new[]{fav==s.SnackKind?"You remembered my favorite cookie!":"A "+SnackNames[s.SnackKind].ToLowerInvariant()+" for us?",ravi==s.SnackKind?"My favorite. You remembered. :3":"Better when we share it."};}
+        if(FavoriteActivity(s,0)==moment||FavoriteActivity(s,1)==moment)
+            return new[]{FavoriteActivity(s,0)==moment?"This is my favorite little moment.":"You look happy, Ravi.",FavoriteActivity(s,1)==moment?"My favorite, with my favorite company.":"I remembered what you like. :3"};
+        return null;
+    }
+}
+}
