@@ -12,8 +12,8 @@ namespace ZalveRia {
 /// </summary>
 internal sealed class PairContext : ApplicationContext {
     internal readonly PairSettings Settings;
-    internal readonly Buddy Synolin;
-    internal readonly Buddy Vallavex;
+    internal readonly Buddy Felix;
+    internal readonly Buddy Ravi;
     internal readonly MomentBook Book;
     private readonly Hotkeys hotkeys;
     private readonly NotifyIcon tray;
@@ -68,15 +68,15 @@ internal sealed class PairContext : ApplicationContext {
     /// snack, so a later change does not alter a running scene.
     /// </summary>
     internal int CookieFlavor { get { return phase == 1 && meeting == 2 ? momentSnack : Life.Life.SnackKind; } }
-    internal int MoodFor(Buddy buddy) { return LifeRules.Mood(Life.Life, buddy == Synolin ? 0 : 1, DateTime.Now.Hour, Life.Interactions); }
+    internal int MoodFor(Buddy buddy) { return LifeRules.Mood(Life.Life, buddy == Felix ? 0 : 1, DateTime.Now.Hour, Life.Interactions); }
     internal void RefreshLife() {
         Life = Economy.Snapshot();
         SoftTheme.Halloween = Life.Life.HalloweenEnabled;
-        Synolin.LoadCostume(Life.Life.SynolinCostume);
-        Vallavex.LoadCostume(Life.Life.VallavexCostume);
-        Synolin.InvalidateFrame(); Vallavex.InvalidateFrame();
+        Felix.LoadCostume(Life.Life.FelixCostume);
+        Ravi.LoadCostume(Life.Life.RaviCostume);
+        Felix.InvalidateFrame(); Ravi.InvalidateFrame();
     }
-    private int NextLivingMoment() { return LifeRules.Pick(Life.Life, Life.Interactions, MoodFor(Synolin), MoodFor(Vallavex), Random.Next(), lastMoment); }
+    private int NextLivingMoment() { return LifeRules.Pick(Life.Life, Life.Interactions, MoodFor(Felix), MoodFor(Ravi), Random.Next(), lastMoment); }
 
     internal bool IsHidden { get { return hidden; } }
     internal double Now { get { return simulationTime; } }
@@ -111,44 +111,44 @@ internal sealed class PairContext : ApplicationContext {
         Reactions = new ReactionBook(Paths.Asset("reactions.xml"), Paths.Config("app-reactions.xml"));
         progress(40, "Opening your saved wardrobe");
         Economy = new EconomyStore();
-        Economy.InitializeStyles(Settings.SynolinOutfit, Settings.VallavexOutfit);
+        Economy.InitializeStyles(Settings.FelixOutfit, Settings.RaviOutfit);
         // The economy store has the final say on outfits and accessories. Its values overwrite
         // whatever pair.xml held.
         EconomyState saved = Economy.Snapshot();
-        Settings.SynolinOutfit = saved.SynolinOutfit;
-        Settings.VallavexOutfit = saved.VallavexOutfit;
-        Settings.SynolinAccessory = saved.SynolinAccessory;
-        Settings.VallavexAccessory = saved.VallavexAccessory;
+        Settings.FelixOutfit = saved.FelixOutfit;
+        Settings.RaviOutfit = saved.RaviOutfit;
+        Settings.FelixAccessory = saved.FelixAccessory;
+        Settings.RaviAccessory = saved.RaviAccessory;
         Shop = new ShopBook(Paths.Asset("closet.xml"));
-        Settings.SynolinOutfit = Wardrobe.Normalize(Settings.SynolinOutfit);
-        Settings.VallavexOutfit = Wardrobe.Normalize(Settings.VallavexOutfit);
+        Settings.FelixOutfit = Wardrobe.Normalize(Settings.FelixOutfit);
+        Settings.RaviOutfit = Wardrobe.Normalize(Settings.RaviOutfit);
         if (Settings.MutedApps == null) Settings.MutedApps = new string[0];
         icon = new Icon(Paths.Asset("pair.ico"));
         progress(65, "Waking up the pixel companions");
-        Synolin = new Buddy(this, "Synolin", "synolin", 0.90);
-        Vallavex = new Buddy(this, "Vallavex", "vallavex", 1.00);
-        Synolin.ApplySize(); Vallavex.ApplySize();
+        Felix = new Buddy(this, "Felix", "felix", 0.90);
+        Ravi = new Buddy(this, "Ravi", "ravi", 1.00);
+        Felix.ApplySize(); Ravi.ApplySize();
         // Default spots are set first, so a rejected saved position still leaves both buddies
         // somewhere sensible.
         ResetPositions(false);
         // Saved coordinates are used only when all four pass Valid. A single bad value discards
         // the whole saved layout.
-        if (Settings.Positioned && Valid(Settings.SynolinX) && Valid(Settings.SynolinY) && Valid(Settings.VallavexX) && Valid(Settings.VallavexY)) {
-            Synolin.X = Settings.SynolinX; Synolin.Y = Settings.SynolinY; Vallavex.X = Settings.VallavexX; Vallavex.Y = Settings.VallavexY; Synolin.Clamp(); Vallavex.Clamp();
+        if (Settings.Positioned && Valid(Settings.FelixX) && Valid(Settings.FelixY) && Valid(Settings.RaviX) && Valid(Settings.RaviY)) {
+            Felix.X = Settings.FelixX; Felix.Y = Settings.FelixY; Ravi.X = Settings.RaviX; Ravi.Y = Settings.RaviY; Felix.Clamp(); Ravi.Clamp();
         }
         Life = Economy.Snapshot();
         SoftTheme.Halloween = Life.Life.HalloweenEnabled;
-        Synolin.LoadCostume(Life.Life.SynolinCostume); Vallavex.LoadCostume(Life.Life.VallavexCostume); Synolin.ApplySize(); Vallavex.ApplySize();
+        Felix.LoadCostume(Life.Life.FelixCostume); Ravi.LoadCostume(Life.Life.RaviCostume); Felix.ApplySize(); Ravi.ApplySize();
         Home = new HomeCorner(this);
         progress(90, "Getting their little desktop ready");
-        Synolin.Show(); Vallavex.Show();
-        Synolin.SyncPosition(); Vallavex.SyncPosition();
+        Felix.Show(); Ravi.Show();
+        Felix.SyncPosition(); Ravi.SyncPosition();
         if (Random.Next(2) == 0) {
-            Synolin.Say("All here? Good. I brought my recorder!", 4.6);
-            Vallavex.QueueSpeech("And I brought very good company.", 4.8, 4.6);
+            Felix.Say("All here? Good. I brought my recorder!", 4.6);
+            Ravi.QueueSpeech("And I brought very good company.", 4.8, 4.6);
         } else {
-            Vallavex.Say("There you are, Synolin. Ready to keep some company?", 4.6);
-            Synolin.QueueSpeech("With you? Every time. :3", 4.8, 4.6);
+            Ravi.Say("There you are, Felix. Ready to keep some company?", 4.6);
+            Felix.QueueSpeech("With you? Every time. :3", 4.8, 4.6);
         }
         // The opening exchange runs for about 9.4 seconds, so idle chatter waits 10 seconds.
         nextChatter = 10;
@@ -158,7 +158,7 @@ internal sealed class PairContext : ApplicationContext {
         trayMenu = MenuFor(null);
         tray = new NotifyIcon();
         tray.Icon = icon;
-        tray.Text = "Synolin + Vallavex 2.1.0 - right-click for controls";
+        tray.Text = "Felix + Ravi 2.1.0 - right-click for controls";
         tray.ContextMenuStrip = trayMenu;
         tray.Visible = true;
         tray.DoubleClick += delegate { OpenOverview(); };
@@ -175,7 +175,7 @@ internal sealed class PairContext : ApplicationContext {
         progress(100, "Ready to keep you company");
         // BeginInvoke defers the overview until the message loop runs, so the constructor returns
         // before a modal panel opens.
-        Synolin.BeginInvoke((Action)OpenOverview);
+        Felix.BeginInvoke((Action)OpenOverview);
     }
 
     /// <summary>
@@ -200,14 +200,14 @@ internal sealed class PairContext : ApplicationContext {
         // frame cannot make a buddy jump.
         simulationTime += Math.Min(.2, delta);
         double now = Now; double dt = Math.Min(.06, delta);
-        if (now >= nextStylePoll && now >= reactionCooldown && meeting == 0 && !Synolin.Dragging && !Vallavex.Dragging) {
+        if (now >= nextStylePoll && now >= reactionCooldown && meeting == 0 && !Felix.Dragging && !Ravi.Dragging) {
             nextStylePoll = now + 1.5;
             try {
-                // Event codes 1 to 3 index Shop.Reactions. Code 4 builds an Vallavex-first line,
-                // and any code above 4 builds a Synolin-first line.
+                // Event codes 1 to 3 index Shop.Reactions. Code 4 builds a Ravi-first line,
+                // and any code above 4 builds a Felix-first line.
                 int event_ = Economy.TakeStyleReaction();
                 if (event_ > 0) PlayStyleReaction(event_ <= 3 ? Shop.Reactions[event_ - 1] : new StyleReaction {
-                    FirstWho = event_ == 4 ? "vallavex" : "synolin",
+                    FirstWho = event_ == 4 ? "ravi" : "felix",
                     First = event_ == 4 ? "Your favorite look. I remember." : "You chose your favorite outfit.",
                     Second = event_ == 4 ? "You noticed again. :3" : "Of course you would remember. :3" });
             } catch (Exception) { nextStylePoll = now + 15; }
@@ -222,44 +222,44 @@ internal sealed class PairContext : ApplicationContext {
         if (pendingReaction != null) {
             // Muting or disabling reactions also cancels a reaction that is already queued.
             if (!Settings.Reactions || now > pendingReactionUntil || Array.IndexOf(Settings.MutedApps, pendingReaction.Id) >= 0) pendingReaction = null;
-            else if (now >= reactionCooldown && meeting == 0 && !Synolin.Dragging && !Vallavex.Dragging) {
+            else if (now >= reactionCooldown && meeting == 0 && !Felix.Dragging && !Ravi.Dragging) {
                 ReactionRule rule = pendingReaction; pendingReaction = null; PlayReaction(rule, false);
             }
         }
         if (meeting == 0) TryChatter();
         // Dragging either buddy pauses the scene in its current phase and does not cancel it.
-        if (meeting != 0 && !Synolin.Dragging && !Vallavex.Dragging) {
+        if (meeting != 0 && !Felix.Dragging && !Ravi.Dragging) {
             if (phase == -1) { if (now >= phaseUntil) phase = 0; }
-            else if (phase == 0) { bool atSynolin = Synolin.Approach(targetFX, targetFY, dt), atVallavex = Vallavex.Approach(targetRX, targetRY, dt); if (atSynolin && atVallavex) { phase = 1; BeginMoment(); } }
+            else if (phase == 0) { bool atFelix = Felix.Approach(targetFX, targetFY, dt), atRavi = Ravi.Approach(targetRX, targetRY, dt); if (atFelix && atRavi) { phase = 1; BeginMoment(); } }
             else if (now >= phaseUntil) FinishMoment();
             else SpeakLine();
-        } else if (Settings.Moments && !Synolin.Dragging && !Vallavex.Dragging && now >= nextMoment) {
+        } else if (Settings.Moments && !Felix.Dragging && !Ravi.Dragging && now >= nextMoment) {
             // Automatic moments need both buddies on the same monitor. Otherwise the check repeats
             // 12 seconds later.
-            if (Screen.FromPoint(Synolin.Center).DeviceName == Screen.FromPoint(Vallavex.Center).DeviceName) {
+            if (Screen.FromPoint(Felix.Center).DeviceName == Screen.FromPoint(Ravi.Center).DeviceName) {
                 if (!TryWeather()) {
                     // A waiting cookie starts a routine at once. Otherwise routines come at most
                     // every 80 seconds, and meetings fill the gaps.
                     if (Life.Life.Routines && (Life.Life.CookieWaiting || now >= nextRoutine)) {
                         StartRoutine(LifeRules.RoutinePick(Life.Life, DateTime.Now.Hour, Random.Next()));
                         nextRoutine = now + 80;
-                    } else Meet(NextLivingMoment(), Screen.FromPoint(Synolin.Center));
+                    } else Meet(NextLivingMoment(), Screen.FromPoint(Felix.Center));
                 }
             } else nextMoment = now + 12;
         }
         if (meeting == 0) FollowPair(dt);
         // The second argument is true during any meeting and for whichever buddy FollowPair steers
-        // (Follow 2 steers Synolin, Follow 1 steers Vallavex), unless that buddy is pinned.
-        Synolin.Step(dt, meeting != 0 || (Settings.Follow == 2 && !Pinned(Synolin)));
-        Vallavex.Step(dt, meeting != 0 || (Settings.Follow == 1 && !Pinned(Vallavex)));
+        // (Follow 2 steers Felix, Follow 1 steers Ravi), unless that buddy is pinned.
+        Felix.Step(dt, meeting != 0 || (Settings.Follow == 2 && !Pinned(Felix)));
+        Ravi.Step(dt, meeting != 0 || (Settings.Follow == 1 && !Pinned(Ravi)));
     }
     private void TryChatter() {
-        CozyExtrasState extras = CozyExtras.Current;
-        if (!extras.Chatter || !Settings.Speech || Now < nextChatter || !Synolin.ChatterReady || !Vallavex.ChatterReady) return;
+        ExtraSettings extras = CozyExtras.Current;
+        if (!extras.Chatter || !Settings.Speech || Now < nextChatter || !Felix.ChatterReady || !Ravi.ChatterReady) return;
         // Together means same monitor and a horizontal gap under 2.5 buddy widths. For example,
         // widths of 100 and 120 allow centers up to 300 px apart.
-        bool together = Screen.FromPoint(Synolin.Center).DeviceName == Screen.FromPoint(Vallavex.Center).DeviceName &&
-            Math.Abs(Synolin.Center.X - Vallavex.Center.X) < Math.Max(Synolin.Width, Vallavex.Width) * 2.5;
+        bool together = Screen.FromPoint(Felix.Center).DeviceName == Screen.FromPoint(Ravi.Center).DeviceName &&
+            Math.Abs(Felix.Center.X - Ravi.Center.X) < Math.Max(Felix.Width, Ravi.Width) * 2.5;
         int starter = idleTurns.Next();
         // The sources are tried in order: Halloween lines 1 time in 3 when enabled, remembered
         // lines 1 time in 4, then the general pool. lastChatter is passed to each to avoid
@@ -272,7 +272,7 @@ internal sealed class PairContext : ApplicationContext {
         // With nothing to say, the next try comes 10 seconds later.
         if (line == null) { nextChatter = Now + 10; return; }
         lastChatter = line.Id;
-        Buddy first = starter == 0 ? Synolin : Vallavex, second = starter == 0 ? Vallavex : Synolin;
+        Buddy first = starter == 0 ? Felix : Ravi, second = starter == 0 ? Ravi : Felix;
         first.Say(line.Text, 4.6);
         chatterUntil = Now + 4.6;
         if (together && line.Reply.Length > 0) {
@@ -288,7 +288,7 @@ internal sealed class PairContext : ApplicationContext {
 
     private void FollowPair(double dt) {
         if (Settings.Follow == 0) return;
-        Buddy leader = Settings.Follow == 1 ? Synolin : Vallavex, buddy = Settings.Follow == 1 ? Vallavex : Synolin;
+        Buddy leader = Settings.Follow == 1 ? Felix : Ravi, buddy = Settings.Follow == 1 ? Ravi : Felix;
         if (!buddy.CanFollow || Pinned(buddy)) return;
         Screen screen = Screen.FromPoint(leader.Center);
         if (screen.DeviceName != Screen.FromPoint(buddy.Center).DeviceName) return;
@@ -307,74 +307,74 @@ internal sealed class PairContext : ApplicationContext {
         // Resets every piece of scene state, including the reward token, so a cancelled scene can
         // never be completed later.
         meeting = 0; phase = 0; routineKind = 0; weatherScene = -1; weatherPreview = false; interactionToken = ""; moment = null; conversation = null; spokenLine = -1;
-        Synolin.Following = false; Vallavex.Following = false; Synolin.ClearSpeech(); Vallavex.ClearSpeech();
-        Synolin.SetMood(Mood.Idle, 0); Vallavex.SetMood(Mood.Idle, 0);
-        Synolin.NextWalk = Vallavex.NextWalk = Now + 4;
+        Felix.Following = false; Ravi.Following = false; Felix.ClearSpeech(); Ravi.ClearSpeech();
+        Felix.SetMood(Mood.Idle, 0); Ravi.SetMood(Mood.Idle, 0);
+        Felix.NextWalk = Ravi.NextWalk = Now + 4;
         // The next automatic moment comes 23 to 45 seconds after a cancel.
         nextMoment = Now + 23 + Random.NextDouble() * 22;
     }
 
     internal void Interrupt() {
-        if (meeting != 0) CancelMoment(); else { Synolin.ClearSpeech(); Vallavex.ClearSpeech(); }
+        if (meeting != 0) CancelMoment(); else { Felix.ClearSpeech(); Ravi.ClearSpeech(); }
         nextChatter = Now + 15; nextMoment = Now + 30;
     }
 
     internal void PlayReaction(ReactionRule rule, bool preview) {
         // A preview plays even during a meeting or a drag. Interrupt then cancels the meeting.
-        if (rule == null || (!preview && (meeting != 0 || Synolin.Dragging || Vallavex.Dragging))) return;
+        if (rule == null || (!preview && (meeting != 0 || Felix.Dragging || Ravi.Dragging))) return;
         pendingReaction = null; Interrupt(); Reveal();
         // A pose name that is not a Mood value falls back to Wave.
         Mood pose; try { pose = (Mood)Enum.Parse(typeof(Mood), rule.Pose, true); } catch (ArgumentException) { pose = Mood.Wave; }
-        Synolin.React(pose, 8, rule.Synolin);
-        Synolin.ShortenSpeech(3.55);
-        Vallavex.SetMood(pose, 8);
-        Vallavex.QueueSpeech(rule.Vallavex, 3.8, 3.55);
+        Felix.React(pose, 8, rule.Felix);
+        Felix.ShortenSpeech(3.55);
+        Ravi.SetMood(pose, 8);
+        Ravi.QueueSpeech(rule.Ravi, 3.8, 3.55);
         // The 35-second cooldown keeps a burst of app switches from replaying reactions back to
         // back.
-        Vallavex.NextWalk = Now + 12; reactionCooldown = Now + 35;
+        Ravi.NextWalk = Now + 12; reactionCooldown = Now + 35;
     }
-    internal string OutfitFor(Buddy buddy) { return buddy != Synolin ? Settings.VallavexOutfit : Settings.SynolinOutfit; }
-    internal void Wear(Buddy buddy, string key) { EconomyState style = Economy.Snapshot(); WearStyle(buddy != Synolin ? 1 : 0, Wardrobe.Normalize(key), buddy == Synolin ? style.SynolinAccessory : style.VallavexAccessory); }
+    internal string OutfitFor(Buddy buddy) { return buddy != Felix ? Settings.RaviOutfit : Settings.FelixOutfit; }
+    internal void Wear(Buddy buddy, string key) { EconomyState style = Economy.Snapshot(); WearStyle(buddy != Felix ? 1 : 0, Wardrobe.Normalize(key), buddy == Felix ? style.FelixAccessory : style.RaviAccessory); }
     internal void WearStyle(int who, string outfit, string accessory) { ApplyStyle(who, outfit, accessory, -1, 0); }
     internal void PurchaseAndWear(int item, int price, int who, string outfit, string accessory) { ApplyStyle(who, outfit, accessory, item, price); }
     private void ApplyStyle(int who, string outfit, string accessory, int item, int price) {
         // An item of -1 means equip only. Items 0 to 5 are bits in OwnedItems.
-        if (who < 0 || who > 1 || item < -1 || item >= 6) throw new ArgumentException("Choose Synolin or Vallavex and a known item.");
+        if (who < 0 || who > 1 || item < -1 || item >= 6) throw new ArgumentException("Choose Felix or Ravi and a known item.");
         EconomyState current = Economy.Snapshot();
         // Validation runs on a copy that already owns the item, so a purchase and its equip are
         // checked together before any currency is spent.
         EconomyState candidate = current.Copy();
         if (item >= 0) candidate.OwnedItems |= 1 << item;
         ClosetRules.RequireStyle(candidate, outfit, accessory);
-        Buddy target = who == 0 ? Synolin : Vallavex;
+        Buddy target = who == 0 ? Felix : Ravi;
         try {
             target.LoadOutfit(outfit); target.LoadAccessory(accessory);
             if (item >= 0) Economy.BuyAndEquip(item, price, who, outfit, accessory);
             else Economy.Equip(who, outfit, accessory);
         } catch {
-            target.LoadOutfit(who == 0 ? current.SynolinOutfit : current.VallavexOutfit);
-            target.LoadAccessory(who == 0 ? current.SynolinAccessory : current.VallavexAccessory);
+            target.LoadOutfit(who == 0 ? current.FelixOutfit : current.RaviOutfit);
+            target.LoadAccessory(who == 0 ? current.FelixAccessory : current.RaviAccessory);
             throw;
         }
-        bool changed = (who == 0 ? current.SynolinOutfit : current.VallavexOutfit) != outfit ||
-            (who == 0 ? current.SynolinAccessory : current.VallavexAccessory) != accessory;
+        bool changed = (who == 0 ? current.FelixOutfit : current.RaviOutfit) != outfit ||
+            (who == 0 ? current.FelixAccessory : current.RaviAccessory) != accessory;
         // Min pulls the cooldown in to 0.5 s, so the style reaction queued by the store can play
         // almost at once. Max keeps meetings back for 12 seconds.
         if (changed) { reactionCooldown = Math.Min(reactionCooldown, Now + .5); nextMoment = Math.Max(nextMoment, Now + 12); }
         RefreshLife();
-        if (who == 0) { Settings.SynolinOutfit = outfit; Settings.SynolinAccessory = accessory; }
-        else { Settings.VallavexOutfit = outfit; Settings.VallavexAccessory = accessory; }
+        if (who == 0) { Settings.FelixOutfit = outfit; Settings.FelixAccessory = accessory; }
+        else { Settings.RaviOutfit = outfit; Settings.RaviAccessory = accessory; }
         Save();
     }
     private void PlayStyleReaction(StyleReaction line) {
         Interrupt(); pendingReaction = null;
-        Synolin.ClearSpeech(); Vallavex.ClearSpeech();
-        Synolin.SetMood(Mood.Happy, 8); Vallavex.SetMood(Mood.Happy, 8);
-        Buddy first = line.FirstWho == "synolin" ? Synolin : Vallavex, second = first == Synolin ? Vallavex : Synolin;
+        Felix.ClearSpeech(); Ravi.ClearSpeech();
+        Felix.SetMood(Mood.Happy, 8); Ravi.SetMood(Mood.Happy, 8);
+        Buddy first = line.FirstWho == "felix" ? Felix : Ravi, second = first == Felix ? Ravi : Felix;
         first.Say(line.First, 3.55); second.QueueSpeech(line.Second, 3.8, 3.55);
-        Synolin.NextWalk = Vallavex.NextWalk = Now + 12; reactionCooldown = Now + 12;
+        Felix.NextWalk = Ravi.NextWalk = Now + 12; reactionCooldown = Now + 12;
     }
-    internal bool Pinned(Buddy b) { return b == Synolin ? Life.Life.PinSynolin : Life.Life.PinVallavex; }
+    internal bool Pinned(Buddy b) { return b == Felix ? Life.Life.PinFelix : Life.Life.PinRavi; }
     internal int[] AnchorFor(Buddy b) {
         Rectangle area = Screen.FromPoint(b.Center).WorkingArea;
         // Anchors are stored as 0..10000 fractions of the free travel. For example, in a 1920-wide
@@ -385,7 +385,7 @@ internal sealed class PairContext : ApplicationContext {
     }
     internal double[] PinTarget(Buddy b) {
         Rectangle area = Screen.FromPoint(b.Center).WorkingArea;
-        LifeState life = Life.Life; int x = b == Synolin ? life.SynolinAnchorX : life.VallavexAnchorX, y = b == Synolin ? life.SynolinAnchorY : life.VallavexAnchorY;
+        LifeState life = Life.Life; int x = b == Felix ? life.FelixAnchorX : life.RaviAnchorX, y = b == Felix ? life.FelixAnchorY : life.RaviAnchorY;
         // This is the inverse of AnchorFor, so a pin stays in the same relative spot on a monitor
         // of another size.
         return new[] { area.Left + Math.Max(0, area.Width - b.Width) * x / 10000.0,
@@ -396,27 +396,27 @@ internal sealed class PairContext : ApplicationContext {
         // read.
         if (!Pinned(b)) return; LifeState a = Economy.Snapshot().Life; int[] v = AnchorFor(b);
         try {
-            Economy.SetComfort(a.SynolinSize, a.VallavexSize, a.QuietAnimations, a.Routines, a.PinSynolin, a.PinVallavex,
-                b == Synolin ? v[0] : a.SynolinAnchorX, b == Synolin ? v[1] : a.SynolinAnchorY,
-                b == Vallavex ? v[0] : a.VallavexAnchorX, b == Vallavex ? v[1] : a.VallavexAnchorY);
+            Economy.SetComfort(a.FelixSize, a.RaviSize, a.QuietAnimations, a.Routines, a.PinFelix, a.PinRavi,
+                b == Felix ? v[0] : a.FelixAnchorX, b == Felix ? v[1] : a.FelixAnchorY,
+                b == Ravi ? v[0] : a.RaviAnchorX, b == Ravi ? v[1] : a.RaviAnchorY);
             RefreshLife();
         } catch (Exception e) { MessageBox.Show(e.Message, "Their spot"); }
     }
     internal void NoticeDrag(Buddy b) {
         if (Quiet || !Life.Life.Routines) return;
-        Buddy other = b == Synolin ? Vallavex : Synolin;
+        Buddy other = b == Felix ? Ravi : Felix;
         // Only a buddy within 2.5 widths notices the drag.
         if (Math.Abs(other.Center.X - b.Center.X) > Math.Max(b.Width, other.Width) * 2.5) return;
         other.Direction = b.Center.X >= other.Center.X ? 1 : -1; other.ReachUntil = Now + 2.8;
-        other.React(Mood.Happy, 2.8, other == Synolin ? "Wait, one more little moment!" : "I will save your spot. :3");
+        other.React(Mood.Happy, 2.8, other == Felix ? "Wait, one more little moment!" : "I will save your spot. :3");
     }
-    internal void ApplyLivingControls() { CancelMoment(); RefreshLife(); Synolin.ApplySize(); Vallavex.ApplySize(); Synolin.Clamp(); Vallavex.Clamp(); Save(); }
+    internal void ApplyLivingControls() { CancelMoment(); RefreshLife(); Felix.ApplySize(); Ravi.ApplySize(); Felix.Clamp(); Ravi.Clamp(); Save(); }
     internal void ReloadImportedSave() {
         CancelMoment(); RefreshLife();
-        Settings.SynolinOutfit = Life.SynolinOutfit; Settings.VallavexOutfit = Life.VallavexOutfit;
-        Settings.SynolinAccessory = Life.SynolinAccessory; Settings.VallavexAccessory = Life.VallavexAccessory;
-        Synolin.LoadOutfit(Wardrobe.Normalize(Settings.SynolinOutfit)); Vallavex.LoadOutfit(Wardrobe.Normalize(Settings.VallavexOutfit));
-        Synolin.LoadAccessory(Settings.SynolinAccessory); Vallavex.LoadAccessory(Settings.VallavexAccessory);
+        Settings.FelixOutfit = Life.FelixOutfit; Settings.RaviOutfit = Life.RaviOutfit;
+        Settings.FelixAccessory = Life.FelixAccessory; Settings.RaviAccessory = Life.RaviAccessory;
+        Felix.LoadOutfit(Wardrobe.Normalize(Settings.FelixOutfit)); Ravi.LoadOutfit(Wardrobe.Normalize(Settings.RaviOutfit));
+        Felix.LoadAccessory(Settings.FelixAccessory); Ravi.LoadAccessory(Settings.RaviAccessory);
         ApplyLivingControls();
     }
     private bool TryWeather() {
@@ -429,16 +429,16 @@ internal sealed class PairContext : ApplicationContext {
         lastWeatherStamp = sampled; lastWeatherAt = Now; return true;
     }
     internal void PreviewExpression(int who, int face) {
-        // A who of -1 previews on both buddies, 0 on Synolin only, and 1 on Vallavex only.
+        // A who of -1 previews on both buddies, 0 on Felix only, and 1 on Ravi only.
         if (who < -1 || who > 1 || face < 0 || face >= ExpressionRules.Names.Length) return;
         Interrupt(); pendingReaction = null; reactionCooldown = Now + 12; Reveal();
-        if (who != 1) Synolin.PreviewFace(face);
-        if (who != 0) Vallavex.PreviewFace(face);
+        if (who != 1) Felix.PreviewFace(face);
+        if (who != 0) Ravi.PreviewFace(face);
     }
     internal void StartWeather(int type, bool preview) {
-        if (type < 0 || type >= WeatherRules.Names.Length || Synolin.Dragging || Vallavex.Dragging) return;
+        if (type < 0 || type >= WeatherRules.Names.Length || Felix.Dragging || Ravi.Dragging) return;
         // Weather scenes ride on meeting type 3 and only swap its lines and label.
-        Meet(3, Screen.FromPoint(Synolin.Center));
+        Meet(3, Screen.FromPoint(Felix.Center));
         if (meeting != 3) return;
         weatherScene = type; weatherPreview = preview;
         if (WeatherRules.Umbrella(type)) {
@@ -447,25 +447,25 @@ internal sealed class PairContext : ApplicationContext {
             // type-3 meetings keep their own label and effect.
             moment = new Moment { Id = previous.Id, Label = WeatherRules.Names[type], Effect = "none", Mood = previous.Mood, Duration = previous.Duration, Close = true };
             moment.Scenes.AddRange(previous.Scenes);
-            Rectangle area = Screen.FromPoint(Synolin.Center).WorkingArea;
+            Rectangle area = Screen.FromPoint(Felix.Center).WorkingArea;
             // Umbrella weather recomputes the targets as a close meeting from the current target
             // spots.
             double[] target = PairLogic.Meeting(area.Left, area.Top, area.Right, area.Bottom,
-                targetFX, targetFY, Synolin.Width, Synolin.Height, targetRX, targetRY, Vallavex.Width, Vallavex.Height, true);
+                targetFX, targetFY, Felix.Width, Felix.Height, targetRX, targetRY, Ravi.Width, Ravi.Height, true);
             targetFX = target[0]; targetFY = target[1]; targetRX = target[2]; targetRY = target[3];
         }
     }
     internal void StartRoutine(int kind) {
         // A routine that maps to moment 0 has no scene and is ignored.
         int type = LifeRules.RoutineMoment(kind); if (type == 0) return;
-        Meet(type, Screen.FromPoint(Synolin.Center)); if (meeting == type) routineKind = kind;
+        Meet(type, Screen.FromPoint(Felix.Center)); if (meeting == type) routineKind = kind;
     }
     private void Dialog(Action action) {
         dialogDepth++; MenuOpen = true;
-        Synolin.Hide(); Vallavex.Hide(); Home.Hide();
+        Felix.Hide(); Ravi.Hide(); Home.Hide();
         // lastTick is reset so the time spent in the dialog is not fed into the first tick's
         // delta. The buddies return only if they are not hidden and no overview is open.
-        try { action(); } finally { RefreshLife(); dialogDepth--; MenuOpen = dialogDepth > 0 || overview != null; lastTick = Clock.Elapsed.TotalSeconds; if (!hidden && overview == null) { Synolin.Show(); Vallavex.Show(); } }
+        try { action(); } finally { RefreshLife(); dialogDepth--; MenuOpen = dialogDepth > 0 || overview != null; lastTick = Clock.Elapsed.TotalSeconds; if (!hidden && overview == null) { Felix.Show(); Ravi.Show(); } }
     }
     internal void OpenComfort() { Dialog(() => { using (ComfortPanel panel = new ComfortPanel(this)) panel.ShowDialog(); }); }
     internal void OpenArcade() { Dialog(() => { using (ArcadePanel panel = new ArcadePanel(this)) panel.ShowDialog(); }); }
@@ -475,12 +475,12 @@ internal sealed class PairContext : ApplicationContext {
     internal void OpenTransfer() { Dialog(() => SaveTransferPanel.Show(null, this)); }
     internal void OpenLife(bool home) {
         dialogDepth++; MenuOpen = true;
-        Synolin.Hide(); Vallavex.Hide(); Home.Hide();
+        Felix.Hide(); Ravi.Hide(); Home.Hide();
         try {
             using (LifePanel panel = new LifePanel(this, home)) panel.ShowDialog();
         } finally {
             RefreshLife(); dialogDepth--; MenuOpen = dialogDepth > 0 || overview != null; lastTick = Clock.Elapsed.TotalSeconds;
-            if (!hidden && overview == null) { Synolin.Show(); Vallavex.Show(); }
+            if (!hidden && overview == null) { Felix.Show(); Ravi.Show(); }
         }
     }
     internal void OpenPanel(bool reactions) {
@@ -496,25 +496,25 @@ internal sealed class PairContext : ApplicationContext {
     }
     internal void OpenShop() {
         dialogDepth++; MenuOpen = true;
-        Synolin.Hide(); Vallavex.Hide();
+        Felix.Hide(); Ravi.Hide();
         try { using (ShopPanel panel = new ShopPanel(this)) panel.ShowDialog(); }
-        finally { dialogDepth--; MenuOpen = dialogDepth > 0 || overview != null; lastTick = Clock.Elapsed.TotalSeconds; if (!hidden && overview == null) { Synolin.Show(); Vallavex.Show(); } }
+        finally { dialogDepth--; MenuOpen = dialogDepth > 0 || overview != null; lastTick = Clock.Elapsed.TotalSeconds; if (!hidden && overview == null) { Felix.Show(); Ravi.Show(); } }
     }
     internal void OpenScrapbook() {
         dialogDepth++; MenuOpen = true;
-        Synolin.Hide(); Vallavex.Hide();
+        Felix.Hide(); Ravi.Hide();
         try { using (ScrapbookPanel panel = new ScrapbookPanel(this)) panel.ShowDialog(); }
-        finally { dialogDepth--; MenuOpen = dialogDepth > 0 || overview != null; lastTick = Clock.Elapsed.TotalSeconds; if (!hidden && overview == null) { Synolin.Show(); Vallavex.Show(); } }
+        finally { dialogDepth--; MenuOpen = dialogDepth > 0 || overview != null; lastTick = Clock.Elapsed.TotalSeconds; if (!hidden && overview == null) { Felix.Show(); Ravi.Show(); } }
     }
     internal void OpenOverview() {
         // Only one overview exists at a time. A second request brings the open one forward.
         if (overview != null && !overview.IsDisposed) { overview.Activate(); return; }
         dialogDepth++; MenuOpen = true;
-        Synolin.Hide(); Vallavex.Hide();
+        Felix.Hide(); Ravi.Hide();
         try {
             using (OverviewPanel panel = new OverviewPanel(this)) { overview = panel; panel.ShowDialog(); }
         }
-        finally { overview = null; Economy.Owner.Lock(); dialogDepth--; MenuOpen = dialogDepth > 0; lastTick = Clock.Elapsed.TotalSeconds; if (!closing && !hidden) { Synolin.Show(); Vallavex.Show(); } }
+        finally { overview = null; Economy.Owner.Lock(); dialogDepth--; MenuOpen = dialogDepth > 0; lastTick = Clock.Elapsed.TotalSeconds; if (!closing && !hidden) { Felix.Show(); Ravi.Show(); } }
     }
     internal void HidePair() { if (!hidden) ToggleVisible(); }
     internal void BringBack() { ResetPositions(true); }
@@ -529,10 +529,10 @@ internal sealed class PairContext : ApplicationContext {
         } catch (Exception) { tray.ShowBalloonTip(4000, "Wallet", "Couldn't save that reward. Check your wallet before continuing.", ToolTipIcon.Warning); }
         // CancelMoment clears the token, so it must run after the completion call.
         CancelMoment();
-        if (earned > 0) { Synolin.React(Mood.Happy, 3, "+" + earned + " " + Economy.Snapshot().Currency); Vallavex.NextWalk = Now + 5; reactionCooldown = Math.Max(reactionCooldown, Now + 3.5); }
+        if (earned > 0) { Felix.React(Mood.Happy, 3, "+" + earned + " " + Economy.Snapshot().Currency); Ravi.NextWalk = Now + 5; reactionCooldown = Math.Max(reactionCooldown, Now + 3.5); }
     }
     internal void Meet(int type, Screen screen) {
-        if (Synolin.Dragging || Vallavex.Dragging) return;
+        if (Felix.Dragging || Ravi.Dragging) return;
         RefreshLife();
         // A locked moment shows a message and leaves any current scene untouched.
         if (!LifeRules.Unlocked(Life.Interactions, type)) {
@@ -542,13 +542,13 @@ internal sealed class PairContext : ApplicationContext {
         Reveal(); CancelMoment(); meeting = type; lastMoment = type; phase = -1; phaseUntil = Now + (Quiet ? .2 : 1.1);
         moment = Book.Get(type);
         momentStarter = sceneTurns.Next();
-        Synolin.Direction = Vallavex.Center.X >= Synolin.Center.X ? 1 : -1; Vallavex.Direction = -Synolin.Direction;
+        Felix.Direction = Ravi.Center.X >= Felix.Center.X ? 1 : -1; Ravi.Direction = -Felix.Direction;
         Rectangle area = screen.WorkingArea;
         // A buddy on another monitor is moved straight to that screen's bottom corner, 30 px from
         // the edge, before walking.
-        if (Screen.FromPoint(Synolin.Center).DeviceName != screen.DeviceName) { Synolin.X = area.Left + 30; Synolin.Y = area.Bottom - Synolin.Height; }
-        if (Screen.FromPoint(Vallavex.Center).DeviceName != screen.DeviceName) { Vallavex.X = area.Right - Vallavex.Width - 30; Vallavex.Y = area.Bottom - Vallavex.Height; }
-        double targetSynolinX = Synolin.X, targetSynolinY = Synolin.Y, targetVallavexX = Vallavex.X, targetVallavexY = Vallavex.Y;
+        if (Screen.FromPoint(Felix.Center).DeviceName != screen.DeviceName) { Felix.X = area.Left + 30; Felix.Y = area.Bottom - Felix.Height; }
+        if (Screen.FromPoint(Ravi.Center).DeviceName != screen.DeviceName) { Ravi.X = area.Right - Ravi.Width - 30; Ravi.Y = area.Bottom - Ravi.Height; }
+        double targetFelixX = Felix.X, targetFelixY = Felix.Y, targetRaviX = Ravi.X, targetRaviY = Ravi.Y;
         LifeState layout = Life.Life;
         // Moment types 3, 4 and 10 gather at the bed of a visible, placed home corner. The home is
         // at most 310*Dpi*HomeSize/100 wide, with a 480:300 ratio. At Dpi 1 and size 100 that is
@@ -557,16 +557,16 @@ internal sealed class PairContext : ApplicationContext {
             double max = 310 * Art.Dpi * layout.HomeSize / 100.0;
             double[] b = LifeRules.HomeBounds(area.Left, area.Top, area.Right, area.Bottom, max, max * 300 / 480, layout.HomeX, layout.HomeY);
             double bedX = b[0] + b[2] * .61, bedY = b[1] + b[3] * .69;
-            targetSynolinX = bedX - Synolin.Width * .76; targetVallavexX = bedX - Vallavex.Width * .16;
-            targetSynolinY = bedY - Synolin.Height * .94; targetVallavexY = bedY - Vallavex.Height * .94;
+            targetFelixX = bedX - Felix.Width * .76; targetRaviX = bedX - Ravi.Width * .16;
+            targetFelixY = bedY - Felix.Height * .94; targetRaviY = bedY - Ravi.Height * .94;
         }
-        double[] target = PairLogic.Meeting(area.Left, area.Top, area.Right, area.Bottom, targetSynolinX, targetSynolinY,
-            Synolin.Width, Synolin.Height, targetVallavexX, targetVallavexY, Vallavex.Width, Vallavex.Height, moment.Close);
+        double[] target = PairLogic.Meeting(area.Left, area.Top, area.Right, area.Bottom, targetFelixX, targetFelixY,
+            Felix.Width, Felix.Height, targetRaviX, targetRaviY, Ravi.Width, Ravi.Height, moment.Close);
         targetFX = target[0]; targetFY = target[1]; targetRX = target[2]; targetRY = target[3];
-        Synolin.SetMood(Mood.Walk, 0); Vallavex.SetMood(Mood.Walk, 0); Synolin.ClearSpeech(); Vallavex.ClearSpeech();
-        Buddy starter = momentStarter == 0 ? Synolin : Vallavex, replier = momentStarter == 0 ? Vallavex : Synolin;
-        starter.Say(type == 4 ? "A little nap together?" : momentStarter == 0 ? "Vallavex, come keep me company?" : "Synolin, I saved a little moment for us.", 2.8);
-        replier.QueueSpeech(type == 4 ? "Make room beside you." : momentStarter == 0 ? "Coming, Synolin." : "Coming, Vallavex!", 3, 2.8);
+        Felix.SetMood(Mood.Walk, 0); Ravi.SetMood(Mood.Walk, 0); Felix.ClearSpeech(); Ravi.ClearSpeech();
+        Buddy starter = momentStarter == 0 ? Felix : Ravi, replier = momentStarter == 0 ? Ravi : Felix;
+        starter.Say(type == 4 ? "A little nap together?" : momentStarter == 0 ? "Ravi, come keep me company?" : "Felix, I saved a little moment for us.", 2.8);
+        replier.QueueSpeech(type == 4 ? "Make room beside you." : momentStarter == 0 ? "Coming, Felix." : "Coming, Ravi!", 3, 2.8);
     }
     private void BeginMoment() {
         // Each scene gets a new token, so one completion can be tied to exactly one finished
@@ -574,27 +574,27 @@ internal sealed class PairContext : ApplicationContext {
         interactionToken = Guid.NewGuid().ToString("N");
         // Routine 1 uses the snack on offer. Every other scene uses the saved snack kind.
         momentSnack = routineKind == 1 ? Economy.Snapshot().Life.OfferedSnack : Economy.Snapshot().Life.SnackKind;
-        Synolin.Direction = 1; Vallavex.Direction = -1; Synolin.ClearSpeech(); Vallavex.ClearSpeech();
-        Synolin.SetMood(moment.Mood, 0); Vallavex.SetMood(moment.Mood, 0);
+        Felix.Direction = 1; Ravi.Direction = -1; Felix.ClearSpeech(); Ravi.ClearSpeech();
+        Felix.SetMood(moment.Mood, 0); Ravi.SetMood(moment.Mood, 0);
         // Scenes opened by the chosen starter are preferred, with any scene as the fallback. The
         // first line of every scene is read here.
-        var starterScenes = moment.Scenes.FindAll(delegate(MomentLine[] lines) { return lines[0].Who == (momentStarter == 0 ? "synolin" : "vallavex"); });
+        var starterScenes = moment.Scenes.FindAll(delegate(MomentLine[] lines) { return lines[0].Who == (momentStarter == 0 ? "felix" : "ravi"); });
         conversation = (starterScenes.Count > 0 ? starterScenes : moment.Scenes)[Random.Next(starterScenes.Count > 0 ? starterScenes.Count : moment.Scenes.Count)];
         string[] familiar = LifeRules.FamiliarLines(Life.Life, meeting);
-        // The two familiar lines are added only when Synolin starts.
+        // The two familiar lines are added only when Felix starts.
         if (familiar != null && momentStarter == 0) {
-            MomentLine[] fresh = new MomentLine[conversation.Length + 2]; fresh[0] = new MomentLine { Who = "synolin", Text = familiar[0] }; fresh[1] = new MomentLine { Who = "vallavex", Text = familiar[1] };
+            MomentLine[] fresh = new MomentLine[conversation.Length + 2]; fresh[0] = new MomentLine { Who = "felix", Text = familiar[0] }; fresh[1] = new MomentLine { Who = "ravi", Text = familiar[1] };
             Array.Copy(conversation, 0, fresh, 2, conversation.Length); conversation = fresh;
         }
         // Routine text replaces the book conversation, and weather text then replaces both. Lines
         // alternate speakers starting with momentStarter.
         if (routineKind > 0) {
             string[] text = DialogueLines.Routine(Life.Life, routineKind, momentStarter); conversation = new MomentLine[text.Length];
-            for (int i = 0; i < text.Length; i++) conversation[i] = new MomentLine { Who = ((i + momentStarter) % 2 == 0 ? "synolin" : "vallavex"), Text = text[i] };
+            for (int i = 0; i < text.Length; i++) conversation[i] = new MomentLine { Who = ((i + momentStarter) % 2 == 0 ? "felix" : "ravi"), Text = text[i] };
         }
         if (weatherScene >= 0) {
             string[] text = DialogueLines.Weather(weatherScene, momentStarter); conversation = new MomentLine[text.Length];
-            for (int i = 0; i < text.Length; i++) conversation[i] = new MomentLine { Who = ((i + momentStarter) % 2 == 0 ? "synolin" : "vallavex"), Text = (weatherPreview && i == 0 ? "Preview: " : "") + text[i] };
+            for (int i = 0; i < text.Length; i++) conversation[i] = new MomentLine { Who = ((i + momentStarter) % 2 == 0 ? "felix" : "ravi"), Text = (weatherPreview && i == 0 ? "Preview: " : "") + text[i] };
         }
         // Each line gets 3.8 s plus 0.4 s of slack, so 5 lines last at least 19.4 s even if the
         // moment's own duration is shorter.
@@ -607,8 +607,8 @@ internal sealed class PairContext : ApplicationContext {
         // the right line. Each bubble shows for 3.55 of its 3.8 s.
         int index = (int)(MomentElapsed / 3.8);
         if (index == spokenLine || conversation == null || index >= conversation.Length) return;
-        spokenLine = index; Synolin.ClearSpeech(); Vallavex.ClearSpeech();
-        MomentLine line = conversation[index]; (line.Who == "synolin" ? Synolin : Vallavex).Say(line.Text, 3.55);
+        spokenLine = index; Felix.ClearSpeech(); Ravi.ClearSpeech();
+        MomentLine line = conversation[index]; (line.Who == "felix" ? Felix : Ravi).Say(line.Text, 3.55);
     }
 
     internal ContextMenuStrip MenuFor(Buddy buddy) {
@@ -618,7 +618,7 @@ internal sealed class PairContext : ApplicationContext {
         menu.BackColor = SoftTheme.Surface;
         menu.ForeColor = SoftTheme.Ink;
         menu.ShowImageMargin = false;
-        ToolStripMenuItem title = new ToolStripMenuItem("Synolin + Vallavex  2.1.0"); title.Enabled = false; menu.Items.Add(title);
+        ToolStripMenuItem title = new ToolStripMenuItem("Felix + Ravi  2.1.0"); title.Enabled = false; menu.Items.Add(title);
         menu.Items.Add(new ToolStripSeparator());
         Action<string, Action> add = delegate(string text, Action action) { menu.Items.Add(text, null, delegate { action(); }); };
         add("Overview...", new Action(OpenOverview));
@@ -643,7 +643,7 @@ internal sealed class PairContext : ApplicationContext {
         add("App reactions...", delegate { OpenPanel(true); });
         menu.Items.Add(new ToolStripSeparator());
         if (buddy != null) {
-            add("Pet " + buddy.Name, delegate { Interrupt(); CozyAudio.Play("pat"); buddy.React(Mood.Happy, 3.5, buddy.Name == "Synolin" ? "That was a happy sound!" : "Impeccable head pats. :3"); });
+            add("Pet " + buddy.Name, delegate { Interrupt(); CozyAudio.Play("pat"); buddy.React(Mood.Happy, 3.5, buddy.Name == "Felix" ? "That was a happy sound!" : "Impeccable head pats. :3"); });
             add("Give " + buddy.Name + " a cookie", delegate { Interrupt(); buddy.React(Mood.Snack, 4, "For me? Thank you! :3"); });
             menu.Items.Add(new ToolStripSeparator());
         }
@@ -659,26 +659,26 @@ internal sealed class PairContext : ApplicationContext {
         ToolStripMenuItem wander = new ToolStripMenuItem("Wander around"); wander.Checked = Settings.Wander; wander.Click += delegate { Settings.Wander = !Settings.Wander; CancelMoment(); Save(); }; menu.Items.Add(wander);
         ToolStripMenuItem moments = new ToolStripMenuItem("Meet each other automatically"); moments.Checked = Settings.Moments; moments.Click += delegate { Settings.Moments = !Settings.Moments; if (!Settings.Moments) CancelMoment(); nextMoment = Now + 12; Save(); }; menu.Items.Add(moments);
         ToolStripMenuItem follow = new ToolStripMenuItem("Follow mode");
-        string[] labels = { "Independent wandering", "Vallavex follows Synolin", "Synolin follows Vallavex" };
+        string[] labels = { "Independent wandering", "Ravi follows Felix", "Felix follows Ravi" };
         for (int i = 0; i < 3; i++) { int choice = i; ToolStripMenuItem item = new ToolStripMenuItem(labels[i]); item.Click += delegate { CancelMoment(); Settings.Follow = choice; Save(); }; follow.DropDownItems.Add(item); }
         menu.Items.Add(follow);
         ToolStripMenuItem pace = new ToolStripMenuItem("Movement pace");
         string[] paces = { "Slow", "Cozy", "Lively" };
         for (int i = 0; i < 3; i++) { int choice = i; ToolStripMenuItem item = new ToolStripMenuItem(paces[i]); item.Click += delegate { Settings.Pace = choice; Save(); }; pace.DropDownItems.Add(item); }
         menu.Items.Add(pace);
-        ToolStripMenuItem speech = new ToolStripMenuItem("Speech bubbles"); speech.Click += delegate { Settings.Speech = !Settings.Speech; Synolin.InvalidateFrame(); Vallavex.InvalidateFrame(); Save(); }; menu.Items.Add(speech);
-        ToolStripMenuItem effects = new ToolStripMenuItem("Little hearts + music notes"); effects.Click += delegate { Settings.Effects = !Settings.Effects; Synolin.InvalidateFrame(); Vallavex.InvalidateFrame(); Save(); }; menu.Items.Add(effects);
-        ToolStripMenuItem names = new ToolStripMenuItem("Show their names"); names.Checked = Settings.Names; names.Click += delegate { Settings.Names = !Settings.Names; Synolin.InvalidateFrame(); Vallavex.InvalidateFrame(); Save(); }; menu.Items.Add(names);
-        ToolStripMenuItem top = new ToolStripMenuItem("Keep on top"); top.Checked = Settings.OnTop; top.Click += delegate { Settings.OnTop = !Settings.OnTop; Synolin.TopMost = Vallavex.TopMost = Settings.OnTop; Save(); }; menu.Items.Add(top);
+        ToolStripMenuItem speech = new ToolStripMenuItem("Speech bubbles"); speech.Click += delegate { Settings.Speech = !Settings.Speech; Felix.InvalidateFrame(); Ravi.InvalidateFrame(); Save(); }; menu.Items.Add(speech);
+        ToolStripMenuItem effects = new ToolStripMenuItem("Little hearts + music notes"); effects.Click += delegate { Settings.Effects = !Settings.Effects; Felix.InvalidateFrame(); Ravi.InvalidateFrame(); Save(); }; menu.Items.Add(effects);
+        ToolStripMenuItem names = new ToolStripMenuItem("Show their names"); names.Checked = Settings.Names; names.Click += delegate { Settings.Names = !Settings.Names; Felix.InvalidateFrame(); Ravi.InvalidateFrame(); Save(); }; menu.Items.Add(names);
+        ToolStripMenuItem top = new ToolStripMenuItem("Keep on top"); top.Checked = Settings.OnTop; top.Click += delegate { Settings.OnTop = !Settings.OnTop; Felix.TopMost = Ravi.TopMost = Settings.OnTop; Save(); }; menu.Items.Add(top);
         ToolStripMenuItem size = new ToolStripMenuItem("Size");
         string[] sizes = { "Tiny", "Cozy", "Extra fluffy" };
-        for (int i = 0; i < 3; i++) { int choice = i; ToolStripMenuItem item = new ToolStripMenuItem(sizes[i]); item.Checked = i == Settings.Size; item.Click += delegate { CancelMoment(); Settings.Size = choice; Synolin.ApplySize(); Vallavex.ApplySize(); Synolin.Clamp(); Vallavex.Clamp(); Save(); }; size.DropDownItems.Add(item); }
+        for (int i = 0; i < 3; i++) { int choice = i; ToolStripMenuItem item = new ToolStripMenuItem(sizes[i]); item.Checked = i == Settings.Size; item.Click += delegate { CancelMoment(); Settings.Size = choice; Felix.ApplySize(); Ravi.ApplySize(); Felix.Clamp(); Ravi.Clamp(); Save(); }; size.DropDownItems.Add(item); }
         menu.Items.Add(size);
         // Click-through is only in memory and is not saved.
-        ToolStripMenuItem pass = new ToolStripMenuItem("Let clicks pass through"); pass.Checked = through; pass.Click += delegate { through = !through; Synolin.BlockClicks(through); Vallavex.BlockClicks(through); }; menu.Items.Add(pass);
+        ToolStripMenuItem pass = new ToolStripMenuItem("Let clicks pass through"); pass.Checked = through; pass.Click += delegate { through = !through; Felix.BlockClicks(through); Ravi.BlockClicks(through); }; menu.Items.Add(pass);
         add("Bring both to this screen", delegate { ResetPositions(true); });
         ToolStripMenuItem visibility = new ToolStripMenuItem(hidden ? "Show both" : "Hide both"); visibility.Click += delegate { ToggleVisible(); }; menu.Items.Add(visibility);
-        menu.Items.Add(new ToolStripSeparator()); add("Controls + preview", delegate { Paths.Guide(); }); add("Quit Synolin + Vallavex", delegate { ExitThread(); });
+        menu.Items.Add(new ToolStripSeparator()); add("Controls + preview", delegate { Paths.Guide(); }); add("Quit Felix + Ravi", delegate { ExitThread(); });
         menu.Opening += delegate {
             MenuOpen = true;
             wander.Checked = Settings.Wander; moments.Checked = Settings.Moments; speech.Checked = Settings.Speech; effects.Checked = Settings.Effects; names.Checked = Settings.Names; top.Checked = Settings.OnTop; pass.Checked = through; visibility.Text = hidden ? "Show both" : "Hide both";
@@ -693,33 +693,33 @@ internal sealed class PairContext : ApplicationContext {
         // to clicks unnoticed.
         if (hidden) through = false;
         hidden = false;
-        if (overview == null && dialogDepth == 0) { Synolin.Show(); Vallavex.Show(); }
-        Synolin.BlockClicks(through); Vallavex.BlockClicks(through); Synolin.InvalidateFrame(); Vallavex.InvalidateFrame(); lastTick = Clock.Elapsed.TotalSeconds;
+        if (overview == null && dialogDepth == 0) { Felix.Show(); Ravi.Show(); }
+        Felix.BlockClicks(through); Ravi.BlockClicks(through); Felix.InvalidateFrame(); Ravi.InvalidateFrame(); lastTick = Clock.Elapsed.TotalSeconds;
     }
-    private void ToggleVisible() { if (hidden) { Reveal(); nextMoment = Now + 8; } else { hidden = true; Synolin.Hide(); Vallavex.Hide(); } }
+    private void ToggleVisible() { if (hidden) { Reveal(); nextMoment = Now + 8; } else { hidden = true; Felix.Hide(); Ravi.Hide(); } }
     private void ResetPositions(bool atPointer) {
         // This guard matters because the constructor calls ResetPositions during startup.
-        if (Synolin == null || Vallavex == null) return;
+        if (Felix == null || Ravi == null) return;
         Rectangle area = (atPointer ? Screen.FromPoint(Cursor.Position) : Screen.PrimaryScreen).WorkingArea;
-        // Vallavex sits 24 DPI px from the right edge. Synolin overlaps her by 30 DPI px to her
+        // Ravi sits 24 DPI px from the right edge. Felix overlaps her by 30 DPI px to her
         // left. Both sink 12 scaled px below the working-area bottom.
-        Vallavex.X = area.Right - Vallavex.Width - 24 * Art.Dpi; Vallavex.Y = area.Bottom - Vallavex.Height + 12 * Vallavex.Scale;
-        Synolin.X = Vallavex.X - Synolin.Width + 30 * Art.Dpi; Synolin.Y = area.Bottom - Synolin.Height + 12 * Synolin.Scale;
-        Synolin.Clamp(); Vallavex.Clamp();
+        Ravi.X = area.Right - Ravi.Width - 24 * Art.Dpi; Ravi.Y = area.Bottom - Ravi.Height + 12 * Ravi.Scale;
+        Felix.X = Ravi.X - Felix.Width + 30 * Art.Dpi; Felix.Y = area.Bottom - Felix.Height + 12 * Felix.Scale;
+        Felix.Clamp(); Ravi.Clamp();
         if (atPointer) {
-            CancelMoment(); Reveal(); Synolin.SyncPosition(); Vallavex.SyncPosition(); Save();
+            CancelMoment(); Reveal(); Felix.SyncPosition(); Ravi.SyncPosition(); Save();
         }
     }
     internal void Save() {
         // Every save records the current positions and marks them as valid for the next start.
         // Write errors are ignored.
-        Settings.Positioned = true; Settings.SynolinX = Synolin.X; Settings.SynolinY = Synolin.Y; Settings.VallavexX = Vallavex.X; Settings.VallavexY = Vallavex.Y;
+        Settings.Positioned = true; Settings.FelixX = Felix.X; Settings.FelixY = Felix.Y; Settings.RaviX = Ravi.X; Settings.RaviY = Ravi.Y;
         try { Storage.Write(Paths.Config("pair.xml"), Settings); } catch (Exception) { }
     }
     protected override void Dispose(bool disposing) {
         // The closing flag makes cleanup run once and stops Tick and the overview from showing the
         // buddies again.
-        if (disposing && !closing) { closing = true; timer.Stop(); timer.Dispose(); Save(); hotkeys.Dispose(); tray.Visible = false; tray.Dispose(); trayMenu.Dispose(); Home.Dispose(); Synolin.Dispose(); Vallavex.Dispose(); icon.Dispose(); CozyAudio.Clear(); }
+        if (disposing && !closing) { closing = true; timer.Stop(); timer.Dispose(); Save(); hotkeys.Dispose(); tray.Visible = false; tray.Dispose(); trayMenu.Dispose(); Home.Dispose(); Felix.Dispose(); Ravi.Dispose(); icon.Dispose(); CozyAudio.Clear(); }
         base.Dispose(disposing);
     }
 }

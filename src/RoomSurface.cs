@@ -42,7 +42,7 @@ namespace ZalveRia {
 				if((life.NightDecorPlaced&4)!=0)PixelArt.Prop(g,"halloween/decor/cabinet.png",new RectangleF(734,350,145,155));
 				if(life.NightRuns>0)PixelArt.Prop(g,"halloween/decor/letter.png",new RectangleF(545,143,60,48));
 			}
-			PixelArt.Sky(g,Appearance.Weather(),Time,life.QuietAnimations);
+			ExpressionArt.Sky(g,Appearance.Weather(),Time,life.QuietAnimations);
 			PixelArt.World(g,"toybox",new RectangleF(95,420,110,110));
 			// Drawing order 0,2,1,3 sets which pieces overlap; Hit walks the reverse order 3,1,2,0
 			// so a click lands on the piece drawn last.

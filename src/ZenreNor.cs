@@ -325,7 +325,7 @@ namespace ZalveRia
         internal ArcadePanel(PairContext context)
         {
             pair = context;
-            Text = "Sam + Alex · Little arcade";
+            Text = "Felix + Ravi · Little arcade";
             Font = new Font("Tahoma", 10);
             ClientSize = new Size(850, 725);
             MinimumSize = new Size(620, 520);
