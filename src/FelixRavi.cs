@@ -8,8 +8,8 @@ namespace ZalveRia {
             CreateParams p = new CreateParams();
             p.Caption = "ZalveRia shortcuts";
             // -3 is HWND_MESSAGE: a message-only window that receives WM_HOTKEY without ever
-            // showing on screen or in the taskbar.
-            p.Parent = new IntPtr(-3);
+            // showing on screen or in the taskbar. Elsewhere a plain hidden window stands in.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) p.Parent = new IntPtr(-3);
             CreateHandle(p);
         }
         /// <summary>

@@ -26,7 +26,7 @@ internal sealed class PairContext : ApplicationContext {
     private ConversationTurns sceneTurns, idleTurns;
     private int lastChatter = -1;
     private double nextChatter = 8, nextRoutine = 50;
-    private int momentStarter, momentSnack, routineKind, weatherScene = -1;
+    private int momentStarter, momentSnack, routineKind, weatherScene = -1, holidayScene;
     private bool weatherPreview;
     private long lastWeatherStamp;
     private double lastWeatherAt = -300;
@@ -78,6 +78,9 @@ internal sealed class PairContext : ApplicationContext {
     }
     private int NextLivingMoment() { return LifeRules.Pick(Life.Life, Life.Interactions, MoodFor(Felix), MoodFor(Ravi), Random.Next(), lastMoment); }
 
+    internal int Holiday { get { return Holidays.Active(Settings.HolidaySeason, Life.Life.HalloweenEnabled); } }
+    internal void SetHoliday(int season, bool scarves) { Settings.HolidaySeason = season; Settings.HolidayScarves = scarves; Save(); }
+    internal void StartHoliday(int season) { Meet(6, Screen.FromPoint(Felix.Center)); if (meeting == 6) holidayScene = season; }
     internal bool IsHidden { get { return hidden; } }
     internal double Now { get { return simulationTime; } }
     /// <summary>
@@ -265,6 +268,7 @@ internal sealed class PairContext : ApplicationContext {
         // lines 1 time in 4, then the general pool. lastChatter is passed to each to avoid
         // repeating the previous line.
         ChatterLine line = Life.Life.HalloweenEnabled && Random.Next(3) == 0 ? ChatterRules.Candlelit(Life.Life, starter, Random.Next(), lastChatter) : null;
+        if (line == null) line = Holidays.Idle(Holiday, starter, Random, lastChatter);
         if (line == null)
             line = Random.Next(4) == 0 ? ChatterRules.Remember(Economy.Snapshot().Life, starter, Random.Next(), lastChatter) : null;
         if (line == null)
@@ -306,7 +310,7 @@ internal sealed class PairContext : ApplicationContext {
     internal void CancelMoment() {
         // Resets every piece of scene state, including the reward token, so a cancelled scene can
         // never be completed later.
-        meeting = 0; phase = 0; routineKind = 0; weatherScene = -1; weatherPreview = false; interactionToken = ""; moment = null; conversation = null; spokenLine = -1;
+        meeting = 0; phase = 0; routineKind = 0; weatherScene = -1; holidayScene = 0; weatherPreview = false; interactionToken = ""; moment = null; conversation = null; spokenLine = -1;
         Felix.Following = false; Ravi.Following = false; Felix.ClearSpeech(); Ravi.ClearSpeech();
         Felix.SetMood(Mood.Idle, 0); Ravi.SetMood(Mood.Idle, 0);
         Felix.NextWalk = Ravi.NextWalk = Now + 4;
@@ -586,14 +590,14 @@ internal sealed class PairContext : ApplicationContext {
             MomentLine[] fresh = new MomentLine[conversation.Length + 2]; fresh[0] = new MomentLine { Who = "felix", Text = familiar[0] }; fresh[1] = new MomentLine { Who = "ravi", Text = familiar[1] };
             Array.Copy(conversation, 0, fresh, 2, conversation.Length); conversation = fresh;
         }
-        // Routine text replaces the book conversation, and weather text then replaces both. Lines
+        // Routine text replaces the book conversation, and weather or holiday text then replaces both. Lines
         // alternate speakers starting with momentStarter.
         if (routineKind > 0) {
             string[] text = DialogueLines.Routine(Life.Life, routineKind, momentStarter); conversation = new MomentLine[text.Length];
             for (int i = 0; i < text.Length; i++) conversation[i] = new MomentLine { Who = ((i + momentStarter) % 2 == 0 ? "felix" : "ravi"), Text = text[i] };
         }
-        if (weatherScene >= 0) {
-            string[] text = DialogueLines.Weather(weatherScene, momentStarter); conversation = new MomentLine[text.Length];
+        if (weatherScene >= 0 || holidayScene > 0) {
+            string[] text = holidayScene > 0 ? HolidayCatalog.Scenes[(holidayScene - 1) * 2 + Random.Next(2)] : DialogueLines.Weather(weatherScene, momentStarter); conversation = new MomentLine[text.Length];
             for (int i = 0; i < text.Length; i++) conversation[i] = new MomentLine { Who = ((i + momentStarter) % 2 == 0 ? "felix" : "ravi"), Text = (weatherPreview && i == 0 ? "Preview: " : "") + text[i] };
         }
         // Each line gets 3.8 s plus 0.4 s of slack, so 5 lines last at least 19.4 s even if the
