@@ -28,9 +28,10 @@ namespace ZalveRia {
         }
         /// <summary>
         /// Only hotkey id 1 is unregistered here; the handle must still exist when UnregisterHotKey
-        /// runs, so it is destroyed afterwards.
+        /// runs, so it is destroyed afterwards. Mono's WinForms can only destroy a control's window,
+        /// so elsewhere the plain window is released instead.
         /// </summary>
-        public void Dispose() { if (Handle != IntPtr.Zero) { Unregister(1); DestroyHandle(); } }
+        public void Dispose() { if (Handle != IntPtr.Zero) { Unregister(1); if (Environment.OSVersion.Platform == PlatformID.Win32NT) DestroyHandle(); else ReleaseHandle(); } }
     }
     internal static class Native {
         [DllImport("dwmapi.dll")] static extern int DwmSetWindowAttribute(IntPtr h, int attribute, ref int value, int length);
