@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web.Script.Serialization;
 
 namespace ZalveRia
 {
@@ -301,6 +303,134 @@ namespace ZalveRia
             }
             Directory.CreateDirectory(Paths.Data);
             File.WriteAllBytes(path, ProtectedData.Protect(Encoding.UTF8.GetBytes(url + "\n" + token), entropy, DataProtectionScope.CurrentUser));
+        }
+    }
+}
+
+namespace ZalveRia
+{
+    /// <summary>
+    /// The account service's address and public key, read from cloud.xml in the data folder.
+    /// </summary>
+    public sealed class CloudConfig
+    {
+        public string Url = "";
+        public string Key = "";
+
+        internal bool Ready
+        {
+            get { return Url.Length > 0 && Key.Length > 0; }
+        }
+
+        internal static CloudConfig Load()
+        {
+            CloudConfig config = Storage.Read<CloudConfig>(Paths.Config("cloud.xml"));
+            config.Url = (config.Url ?? "").Trim().TrimEnd('/');
+            config.Key = (config.Key ?? "").Trim();
+            return config;
+        }
+    }
+
+    internal sealed class CloudSave
+    {
+        internal long Revision;
+        internal string SavedAt = "";
+        internal string Platform = "";
+        internal string Payload = "";
+        internal EconomyState State;
+    }
+
+    /// <summary>
+    /// Sends JSON to the account service and returns the decoded reply (objects as dictionaries,
+    /// arrays as object[], null for an empty reply). Any failure throws IOException with the
+    /// service's own message when it sent one.
+    /// </summary>
+    internal sealed class SupabaseTransport : CloudTransport
+    {
+        private readonly CloudConfig config;
+
+        internal SupabaseTransport(CloudConfig value)
+        {
+            config = value;
+        }
+
+        public object Send(string route, string method, object body, string access)
+        {
+            JavaScriptSerializer json = new JavaScriptSerializer();
+            try
+            {
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(config.Url + route);
+                request.Method = method;
+                request.Timeout = request.ReadWriteTimeout = 20000;
+                request.Accept = "application/json";
+                request.Headers["apikey"] = config.Key;
+                request.Headers["Authorization"] = "Bearer " + (access ?? config.Key);
+                if (body != null)
+                {
+                    byte[] data = Encoding.UTF8.GetBytes(json.Serialize(body));
+                    request.ContentType = "application/json";
+                    using (Stream stream = request.GetRequestStream())
+                    {
+                        stream.Write(data, 0, data.Length);
+                    }
+                }
+                using (WebResponse response = request.GetResponse())
+                {
+                    string text = Read(response);
+                    try
+                    {
+                        return text.Trim().Length == 0 ? null : json.DeserializeObject(text);
+                    }
+                    catch (ArgumentException)
+                    {
+                        throw new InvalidDataException("The account service sent an unreadable reply.");
+                    }
+                }
+            }
+            catch (WebException e)
+            {
+                string message = e.Message;
+                if (e.Response != null)
+                {
+                    using (WebResponse response = e.Response)
+                    {
+                        message = Message(json, Read(response)) ?? message;
+                    }
+                }
+                throw new IOException(message, e);
+            }
+        }
+
+        private static string Read(WebResponse response)
+        {
+            using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
+        /// The service answers errors as {"msg"}, {"message"} or {"error_description"}; "error"
+        /// alone is a code, used only when nothing better was sent.
+        /// </summary>
+        private static string Message(JavaScriptSerializer json, string text)
+        {
+            try
+            {
+                Dictionary<string, object> data = json.DeserializeObject(text) as Dictionary<string, object>;
+                object value;
+                foreach (string key in new[] { "msg", "message", "error_description", "error" })
+                {
+                    if (data != null && data.TryGetValue(key, out value) && value is string && ((string)value).Length > 0)
+                    {
+                        return (string)value;
+                    }
+                }
+            }
+            catch (ArgumentException)
+            {
+            }
+            return null;
         }
     }
 }
