@@ -83,7 +83,7 @@ namespace ZalveRia
         /// The credit is cut so the balance never passes one trillion, and only the candy actually
         /// added is counted as earned and returned.
         /// </summary>
-        private static long Credit(LifeState h, int amount)
+        internal static long Credit(LifeState h, int amount)
         {
             long actual = Math.Min(amount, 1000000000000L - h.Candy);
             h.Candy += actual;
