@@ -182,4 +182,79 @@ namespace ZalveRia {
     internal bool BuyHome(int item,int price){return Mutate(delegate(){return ledger.BuyHome(item,price,Today)?(long)1:(long)0;})==1;}
     internal void ConfigureAll(string token,string name,int interaction,int daily,int mask,bool enabled,long balance,bool reset,int[] prices,int available,int grants,int[] homePrices,int homeAvailable,int homeGrants){Owner.Require(token);Mutate(delegate(){Owner.Require(token);ledger.Configure(name,interaction,daily,mask,enabled,balance,reset);ledger.ConfigureShop(prices,available,grants);ledger.ConfigureHome(homePrices,homeAvailable,homeGrants);return 0;});}
   }
+  /// <summary>
+  /// Saved as owner-pin.xml. Holds no PIN: the salt and derived key (Base64), the iteration count,
+  /// and the wrong tries with the time of the last one, so the wait survives a restart.
+  /// </summary>
+  public sealed class OwnerAuthState {
+    public string Salt="";
+    public string Key="";
+    public int Iterations;
+    public int Failures;
+    public long LastFailure;
+  }
+  /// <summary>
+  /// Owner PIN and session. The slow derive runs outside the lock; each step re-checks the state
+  /// under it, and the saved file is written before the state in memory changes.
+  /// </summary>
+  sealed class OwnerAuth {
+    const int Rounds=600000;
+    readonly object gate=new object();
+    readonly Action<OwnerAuthState> save;readonly Func<string,byte[],int,byte[]> derive;readonly Func<long> utcMillis;
+    OwnerAuthState state;string session;
+    internal OwnerAuth(OwnerAuthState saved,Action<OwnerAuthState> save,Func<string,byte[],int,byte[]> derive,Func<long> utcMillis){state=saved??new OwnerAuthState();this.save=save;this.derive=derive;this.utcMillis=utcMillis;}
+    internal bool Configured{get{lock(gate)return !string.IsNullOrEmpty(state.Key);}}
+    internal static bool ValidPin(string pin){if(pin==null||pin.Length<6||pin.Length>12)return false;foreach(char c in pin)if(c<'0'||c>'9')return false;return true;}
+    internal string Setup(string pin){
+      if(!ValidPin(pin))throw new ArgumentException("Use a PIN with 6–12 digits.");
+      if(Configured)throw new InvalidOperationException("An owner PIN is already set on this device.");
+      OwnerAuthState next=Fresh(pin);
+      lock(gate){
+        if(!string.IsNullOrEmpty(state.Key))throw new InvalidOperationException("An owner PIN is already set on this device.");
+        Commit(next);return Open();
+      }
+    }
+    internal string Unlock(string pin){
+      if(!ValidPin(pin))throw new ArgumentException("Use a PIN with 6–12 digits.");
+      OwnerAuthState before,counted;
+      lock(gate){
+        if(string.IsNullOrEmpty(state.Key))throw new InvalidOperationException("Set an owner PIN first.");
+        long wait=Wait();if(wait>0)throw new UnauthorizedAccessException("Too many wrong PINs. Try again in "+Seconds(wait)+".");
+        // The try counts as wrong until the key matches, so an interrupted check still counts.
+        before=state;counted=Copy(state);counted.Failures=Math.Min(1000,counted.Failures+1);counted.LastFailure=utcMillis();Commit(counted);
+      }
+      byte[] key;
+      try{key=derive(pin,Convert.FromBase64String(before.Salt),before.Iterations);}
+      catch{lock(gate)if(state==counted)Commit(before);throw;}
+      lock(gate){
+        if(!Same(key,Convert.FromBase64String(before.Key))){long wait=Delay(state.Failures);throw new UnauthorizedAccessException("That PIN isn't right."+(wait>0?" Wait "+Seconds(wait)+" before the next try.":""));}
+        if(state.Key!=before.Key)throw new UnauthorizedAccessException("The owner PIN just changed. Try again.");
+        OwnerAuthState next=Copy(state);next.Failures=0;next.LastFailure=0;Commit(next);return Open();
+      }
+    }
+    internal void Require(string token){lock(gate)if(session==null||token==null||!Same(Encoding.UTF8.GetBytes(token),Encoding.UTF8.GetBytes(session)))throw new UnauthorizedAccessException("Unlock the owner controls first.");}
+    internal void Lock(){lock(gate)session=null;}
+    internal void Change(string token,string pin){
+      Require(token);
+      if(!ValidPin(pin))throw new ArgumentException("Use a PIN with 6–12 digits.");
+      OwnerAuthState next=Fresh(pin);
+      lock(gate){Require(token);Commit(next);}
+    }
+    OwnerAuthState Fresh(string pin){byte[] salt=Random(16);return new OwnerAuthState{Salt=Convert.ToBase64String(salt),Key=Convert.ToBase64String(derive(pin,salt,Rounds)),Iterations=Rounds};}
+    void Commit(OwnerAuthState next){save(next);state=next;}
+    string Open(){session=Convert.ToBase64String(Random(32));return session;}
+    /// <summary>
+    /// No wait for the first two wrong tries, then 30 seconds doubling up to 15 minutes. A clock
+    /// set back counts from the last failure, so the wait never exceeds its step.
+    /// </summary>
+    static long Delay(int failures){return failures<3?0:Math.Min(900000L,30000L<<Math.Min(failures-3,5));}
+    long Wait(){long since=Math.Max(0,utcMillis()-state.LastFailure);return Math.Max(0,Delay(state.Failures)-since);}
+    static string Seconds(long millis){long s=(millis+999)/1000;return s<120?s+" seconds":((s+59)/60)+" minutes";}
+    static OwnerAuthState Copy(OwnerAuthState s){return new OwnerAuthState{Salt=s.Salt,Key=s.Key,Iterations=s.Iterations,Failures=s.Failures,LastFailure=s.LastFailure};}
+    static byte[] Random(int length){byte[] bytes=new byte[length];using(RandomNumberGenerator rng=RandomNumberGenerator.Create())rng.GetBytes(bytes);return bytes;}
+    /// <summary>
+    /// Constant-time comparison: every byte is visited whatever the first difference.
+    /// </summary>
+    static bool Same(byte[] a,byte[] b){if(a==null||b==null)return false;int d=a.Length^b.Length;for(int i=0;i<a.Length&&i<b.Length;i++)d|=a[i]^b[i];return d==0;}
+  }
 }
