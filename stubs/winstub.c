@@ -1,6 +1,6 @@
 /* Stand-in for the Windows DLLs the program calls (user32, gdi32, dwmapi, bcrypt) when it runs
- * under Mono elsewhere. Window, device-context, layered-window and hotkey calls are a plain
- * stand-in that succeeds; the foreground window comes from the X server; the bcrypt calls derive
+ * under Mono elsewhere. SetWindowPos moves the X window; the other window, device-context,
+ * layered-window and hotkey calls are a plain stand-in that succeeds; the foreground window comes from the X server; the bcrypt calls derive
  * real PBKDF2-HMAC-SHA256 keys through OpenSSL. Built by FelixRavi.csproj into bin/libwinstub.so
  * and mapped by the dllmap entries in App.config. */
 #include <stdint.h>
@@ -15,7 +15,6 @@ typedef void *HANDLE;
 BOOL SetProcessDPIAware(void) { return 1; }
 BOOL RegisterHotKey(HANDLE h, int32_t id, uint32_t mods, uint32_t key) { return 1; }
 BOOL UnregisterHotKey(HANDLE h, int32_t id) { return 1; }
-BOOL SetWindowPos(HANDLE h, HANDLE after, int32_t x, int32_t y, int32_t w, int32_t height, uint32_t flags) { return 1; }
 BOOL SetForegroundWindow(HANDLE h) { return 1; }
 BOOL SystemParametersInfo(uint32_t action, uint32_t param, BOOL *value, uint32_t flags) { if (value) *value = 1; return 1; }
 static char screen_dc;
@@ -40,6 +39,20 @@ static Display *display(void) {
     static Display *d;
     if (!d) d = XOpenDisplay(NULL);
     return d;
+}
+
+/* Moves the top-level X window that holds the control, unless SWP_NOMOVE is given. */
+BOOL SetWindowPos(HANDLE h, HANDLE after, int32_t x, int32_t y, int32_t w, int32_t height, uint32_t flags) {
+    Display *d = display();
+    Window window = (Window)(uintptr_t)h, root, parent, *children;
+    unsigned int count;
+    if (!d || (flags & 0x2)) return 1;
+    while (XQueryTree(d, window, &root, &parent, &children, &count)) {
+        if (children) XFree(children);
+        if (parent == root) { XMoveWindow(d, window, x, y); XFlush(d); break; }
+        window = parent;
+    }
+    return 1;
 }
 
 HANDLE GetForegroundWindow(void) {
