@@ -1,8 +1,8 @@
 /* Stand-in for the Windows DLLs the program calls (user32, gdi32, dwmapi, bcrypt) when it runs
  * under Mono elsewhere. SetWindowPos moves the X window; the other window, device-context,
- * layered-window and hotkey calls are a plain stand-in that succeeds; the foreground window comes from the X server; the bcrypt calls derive
- * real PBKDF2-HMAC-SHA256 keys through OpenSSL. Built by FelixRavi.csproj into bin/libwinstub.so
- * and mapped by the dllmap entries in App.config. */
+ * layered-window and hotkey calls are a plain stand-in that succeeds; the foreground window comes
+ * from the X server; the bcrypt calls derive real PBKDF2-HMAC-SHA256 keys through OpenSSL.
+ * Built by FelixRavi.csproj into bin/libwinstub.so and mapped by the dllmap entries in App.config. */
 #include <stdint.h>
 #include <string.h>
 #include <openssl/evp.h>

@@ -41,12 +41,14 @@ public class AppearanceTests {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
         HttpListener server = new HttpListener(); server.Prefixes.Add("http://127.0.0.1:" + port + "/"); server.Start();
         int requests = 0; bool failing = false; string query = "";
-        new Thread(() => { while (server.IsListening) try {
-            HttpListenerContext c = server.GetContext(); string body;
+        AsyncCallback serve = null;
+        serve = result => { try {
+            HttpListenerContext c = server.EndGetContext(result); server.BeginGetContext(serve, null); string body;
             if (c.Request.Url.AbsolutePath == "/v1/search") body = c.Request.QueryString["name"] == "Oslo" ? "{\"results\":[{\"name\":\"Oslo\",\"latitude\":59.91,\"longitude\":10.75,\"country\":\"Norway\",\"admin1\":\"Oslo\"}]}" : "{}";
             else { Interlocked.Increment(ref requests); query = c.Request.Url.Query; if (failing) c.Response.StatusCode = 500;
                 body = "{\"current\":{\"time\":\"" + DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm") + "\",\"temperature_2m\":3.4,\"weather_code\":61,\"is_day\":0}}"; }
-            byte[] b = Encoding.UTF8.GetBytes(body); c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } catch (Exception) { } }) { IsBackground = true }.Start();
+            byte[] b = Encoding.UTF8.GetBytes(body); c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } catch (Exception) { } };
+        server.BeginGetContext(serve, null);
         try {
             string root = "http://127.0.0.1:" + port + "/v1/";
             Storage.Write(Paths.Config("weather.xml"), new WeatherEndpoints { ForecastUrl = root + "forecast", SearchUrl = root + "search" });

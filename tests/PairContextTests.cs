@@ -20,6 +20,14 @@ public class PairContextTests {
             string[] items = pair.MenuFor(pair.Felix).Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray();
             Assert.Contains("Pet Felix", items);
             Assert.Contains("Quit Felix + Ravi", items);
+            // The Overview opens by itself once messages run; a timer closes it again.
+            OverviewPanel shown = null;
+            using (Timer close = new Timer { Interval = 300 }) {
+                close.Tick += delegate { shown = Application.OpenForms.OfType<OverviewPanel>().FirstOrDefault(); if (shown != null) shown.Close(); };
+                close.Start();
+                Application.DoEvents();
+            }
+            Assert.NotNull(shown);
         }
     }
 }
