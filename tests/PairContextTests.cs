@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -6,28 +8,79 @@ using Xunit;
 
 namespace ZalveRia.Tests {
 public class PairContextTests {
-    [Fact]
-    public void StartsBothBuddiesInTheirSavedOutfitsWithTheirMenu() {
+    // Starts the program's own PairContext on an empty data folder; the Overview it opens by itself
+    // once messages run is closed again by a timer.
+    static PairContext Start(PairSettings saved, out bool overviewOpened) {
         if (System.IO.Directory.Exists(Paths.Data)) System.IO.Directory.Delete(Paths.Data, true);
-        Storage.Write(Paths.Config("pair.xml"), new PairSettings { FelixOutfit = "cozy", RaviOutfit = "cloud" });
+        Storage.Write(Paths.Config("pair.xml"), saved);
         Appearance.Initialize(); CozyExtras.Initialize();
         int last = 0;
-        using (PairContext pair = new PairContext((amount, text) => last = amount)) {
-            Assert.Equal(100, last);
+        PairContext pair = new PairContext((amount, text) => last = amount);
+        Assert.Equal(100, last);
+        OverviewPanel shown = null;
+        using (Timer close = new Timer { Interval = 300 }) {
+            close.Tick += delegate { shown = Application.OpenForms.OfType<OverviewPanel>().FirstOrDefault(); if (shown != null) shown.Close(); };
+            close.Start();
+            Application.DoEvents();
+        }
+        overviewOpened = shown != null;
+        return pair;
+    }
+
+    static Button Find(Form form, Func<string, bool> text) {
+        return Descendants(form).OfType<Button>().FirstOrDefault(b => b.Enabled && text(b.Text));
+    }
+    static Control[] Descendants(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x))).ToArray(); }
+    static bool Shows(Form form, string text) { return Descendants(form).Any(c => c.Text == text); }
+
+    [Fact]
+    public void StartsBothBuddiesInTheirSavedOutfitsWithTheirMenu() {
+        bool overview;
+        using (PairContext pair = Start(new PairSettings { FelixOutfit = "cozy", RaviOutfit = "cloud" }, out overview)) {
+            Assert.True(overview);
             Assert.True(pair.Felix.Visible && pair.Ravi.Visible);
             Assert.Equal("cozy", pair.OutfitFor(pair.Felix));
             Assert.Equal("cloud", pair.OutfitFor(pair.Ravi));
             string[] items = pair.MenuFor(pair.Felix).Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray();
             Assert.Contains("Pet Felix", items);
             Assert.Contains("Quit Felix + Ravi", items);
-            // The Overview opens by itself once messages run; a timer closes it again.
-            OverviewPanel shown = null;
-            using (Timer close = new Timer { Interval = 300 }) {
-                close.Tick += delegate { shown = Application.OpenForms.OfType<OverviewPanel>().FirstOrDefault(); if (shown != null) shown.Close(); };
-                close.Start();
-                Application.DoEvents();
+        }
+    }
+
+    [Fact]
+    public void HolidayPanelSwitchesThemePlaysBothGamesAndStartsTheSeasonsScene() {
+        bool overview;
+        using (PairContext pair = Start(new PairSettings(), out overview))
+        using (HolidayPanel panel = new HolidayPanel(pair)) {
+            panel.Show();
+            Find(panel, t => t == "Use Thanksgiving theme").PerformClick();
+            Assert.Equal(1, pair.Holiday);
+            Assert.Equal(1, Storage.Read<PairSettings>(Paths.Config("pair.xml")).HolidaySeason);
+            // Set the Table: a wrong dish is refused until each request is served.
+            for (int i = 0; i < 9 && !Shows(panel, HolidayCatalog.TableDone); i++) {
+                Button[] dishes = Descendants(panel).OfType<Button>().Where(x => x.Enabled && HolidayCatalog.Dishes.Contains(x.Text)).ToArray();
+                dishes[i % dishes.Length].PerformClick();
             }
-            Assert.NotNull(shown);
+            Assert.True(Shows(panel, HolidayCatalog.TableDone));
+            Find(panel, t => t == "Christmas").PerformClick();
+            // Gift Match: open two gifts; a mismatch is turned over again.
+            for (int i = 0; i < 30 && !Shows(panel, HolidayCatalog.GiftDone); i++) {
+                Button turn = Find(panel, t => t == "Turn those two over");
+                if (turn != null) { turn.PerformClick(); continue; }
+                Button[] closed = Descendants(panel).OfType<Button>().Where(b => b.Enabled && b.Text.StartsWith("Gift ")).ToArray();
+                closed[0].PerformClick(); Find(panel, t => t == closed[1 + i % (closed.Length - 1)].Text).PerformClick();
+            }
+            Assert.True(Shows(panel, HolidayCatalog.GiftDone));
+            Find(panel, t => t == "Thanksgiving").PerformClick();
+            Find(panel, t => t == HolidayCatalog.Moments[0]).PerformClick();
+            FieldInfo words = typeof(Buddy).GetField("words", BindingFlags.NonPublic | BindingFlags.Instance);
+            string[] scene = HolidayCatalog.Scenes[0].Concat(HolidayCatalog.Scenes[1]).ToArray();
+            bool spoke = false;
+            for (DateTime until = DateTime.Now.AddSeconds(30); !spoke && DateTime.Now < until; System.Threading.Thread.Sleep(20)) {
+                Application.DoEvents();
+                spoke = scene.Contains((string)words.GetValue(pair.Felix)) || scene.Contains((string)words.GetValue(pair.Ravi));
+            }
+            Assert.True(spoke);
         }
     }
 }
