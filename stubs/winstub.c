@@ -1,13 +1,17 @@
 /* Stand-in for the Windows DLLs the program calls (user32, gdi32, dwmapi, bcrypt) when it runs
- * under Mono elsewhere. SetWindowPos moves the X window; the other window, device-context,
- * layered-window and hotkey calls are a plain stand-in that succeeds; the foreground window comes
- * from the X server; the bcrypt calls derive real PBKDF2-HMAC-SHA256 keys through OpenSSL.
+ * under Mono elsewhere. SetWindowPos moves the X window; UpdateLayeredWindow puts the bitmap
+ * selected into the memory DC (under Mono an HBITMAP is a libgdiplus GpBitmap) into the window,
+ * its premultiplied pixels drawn as they would show over black, and DeleteObject frees that
+ * bitmap; the other window, device-context and hotkey calls are a plain stand-in that succeeds;
+ * the foreground window comes from the X server; the bcrypt calls derive real PBKDF2-HMAC-SHA256
+ * keys through OpenSSL.
  * Built by FelixRavi.csproj into bin/libwinstub.so and mapped by the dllmap entries in App.config. */
 #include <stdint.h>
 #include <string.h>
 #include <openssl/evp.h>
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
+#include <X11/Xutil.h>
 
 typedef int32_t BOOL;
 typedef void *HANDLE;
@@ -20,18 +24,26 @@ BOOL SystemParametersInfo(uint32_t action, uint32_t param, BOOL *value, uint32_t
 static char screen_dc;
 HANDLE GetDC(HANDLE h) { return &screen_dc; }
 int32_t ReleaseDC(HANDLE h, HANDLE dc) { return 1; }
-BOOL UpdateLayeredWindow(HANDLE h, HANDLE dest, void *position, void *size, HANDLE source, void *origin, int32_t color, void *blend, int32_t flags) { return 1; }
 static intptr_t ex_style;
 int32_t GetWindowLong(HANDLE h, int32_t index) { return (int32_t)ex_style; }
 intptr_t GetWindowLongPtr(HANDLE h, int32_t index) { return ex_style; }
 int32_t SetWindowLong(HANDLE h, int32_t index, int32_t value) { int32_t old = (int32_t)ex_style; ex_style = value; return old; }
 intptr_t SetWindowLongPtr(HANDLE h, int32_t index, intptr_t value) { intptr_t old = ex_style; ex_style = value; return old; }
 
-static char memory_dc;
-HANDLE CreateCompatibleDC(HANDLE dc) { return &memory_dc; }
+/* libgdiplus: the start of its locked-bits record, with room for the fields it adds after. */
+typedef struct { uint32_t width, height; int32_t stride, format; uint8_t *scan0; uintptr_t reserved; char rest[64]; } BitmapData;
+typedef struct { int32_t x, y, width, height; } GpRect;
+int GdipBitmapLockBits(HANDLE bitmap, const GpRect *rect, uint32_t flags, int32_t format, BitmapData *data);
+int GdipBitmapUnlockBits(HANDLE bitmap, BitmapData *data);
+int GdipDisposeImage(HANDLE image);
+
+/* One memory DC; a new one holds its stock bitmap until another is selected. */
+static char memory_dc, stock_bitmap;
+static HANDLE selected = &stock_bitmap;
+HANDLE CreateCompatibleDC(HANDLE dc) { selected = &stock_bitmap; return &memory_dc; }
 BOOL DeleteDC(HANDLE dc) { return 1; }
-HANDLE SelectObject(HANDLE dc, HANDLE obj) { return &memory_dc; }
-BOOL DeleteObject(HANDLE obj) { return 1; }
+HANDLE SelectObject(HANDLE dc, HANDLE obj) { HANDLE old = selected; selected = obj; return old; }
+BOOL DeleteObject(HANDLE obj) { return obj == &stock_bitmap || GdipDisposeImage(obj) == 0; }
 
 int32_t DwmSetWindowAttribute(HANDLE h, int32_t attribute, void *value, int32_t length) { return 0; }
 
@@ -53,6 +65,25 @@ BOOL SetWindowPos(HANDLE h, HANDLE after, int32_t x, int32_t y, int32_t w, int32
         window = parent;
     }
     return 1;
+}
+
+/* Puts the selected bitmap's pixels into the window h; size points at its width and height. */
+BOOL UpdateLayeredWindow(HANDLE h, HANDLE dest, void *position, int32_t *size, HANDLE source, void *origin, int32_t color, void *blend, int32_t flags) {
+    Display *d = display();
+    GpRect rect = { 0, 0, size[0], size[1] };
+    BitmapData data;
+    XImage *image;
+    if (!d || selected == &stock_bitmap) return 1;
+    if (GdipBitmapLockBits(selected, &rect, 1, 0xE200B, &data) != 0) return 0;
+    image = XCreateImage(d, DefaultVisual(d, DefaultScreen(d)), 24, ZPixmap, 0, (char *)data.scan0, data.width, data.height, 32, data.stride);
+    if (image) {
+        XPutImage(d, (Window)(uintptr_t)h, DefaultGC(d, DefaultScreen(d)), image, 0, 0, 0, 0, data.width, data.height);
+        XFlush(d);
+        image->data = NULL;
+        XDestroyImage(image);
+    }
+    GdipBitmapUnlockBits(selected, &data);
+    return image != NULL;
 }
 
 HANDLE GetForegroundWindow(void) {
