@@ -29,6 +29,12 @@ namespace ZalveRia
 
         internal static void Guide()
         {
+            // Mono's shell execute runs the page itself outside Windows, so xdg-open hands it to the browser there.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                Process.Start(new ProcessStartInfo("xdg-open", "\"" + Path.Combine(Root, "Read-me.html") + "\"") { UseShellExecute = false });
+                return;
+            }
             Process.Start(new ProcessStartInfo(Path.Combine(Root, "Read-me.html")) { UseShellExecute = true });
         }
     }

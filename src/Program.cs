@@ -16,7 +16,9 @@ internal static class Program {
             pair = new PairContext(loading.Stage);
             loading.Close();
         }
-        Application.Run(pair);
+        using (pair) {
+            Application.Run(pair);
+        }
     }
 }
 }

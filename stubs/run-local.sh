@@ -7,7 +7,7 @@ cd "$(dirname "$0")/.."
 port=${FELIXRAVI_PORT:-8787}
 dotnet build FelixRavi.csproj -nologo -v q
 if [ -z "${DISPLAY:-}" ]; then
-  export DISPLAY=:77; Xvfb :77 -screen 0 1280x800x24 >/dev/null 2>&1 & xvfb=$!
+  export DISPLAY=:77; Xvfb :77 -screen 0 1920x1080x24 >/dev/null 2>&1 & xvfb=$!
 fi
 data="${XDG_DATA_HOME:-$HOME/.local/share}/FelixRavi"; mkdir -p "$data"
 [ -f "$data/cloud.xml" ] || printf '<CloudConfig><Url>http://127.0.0.1:%s</Url><Key>local-anon-key</Key></CloudConfig>\n' "$port" > "$data/cloud.xml"
