@@ -10,7 +10,7 @@ namespace ZalveRia.Tests {
 public class PairContextTests {
     // Starts the program's own PairContext on an empty data folder; the Overview it opens by itself
     // once messages run is closed again by a timer.
-    static PairContext Start(PairSettings saved, out bool overviewOpened) {
+    internal static PairContext Start(PairSettings saved, out bool overviewOpened) {
         if (System.IO.Directory.Exists(Paths.Data)) System.IO.Directory.Delete(Paths.Data, true);
         Storage.Write(Paths.Config("pair.xml"), saved);
         Appearance.Initialize(); CozyExtras.Initialize();
@@ -27,11 +27,11 @@ public class PairContextTests {
         return pair;
     }
 
-    static Button Find(Form form, Func<string, bool> text) {
+    internal static Button Find(Form form, Func<string, bool> text) {
         return Descendants(form).OfType<Button>().FirstOrDefault(b => b.Enabled && text(b.Text));
     }
-    static Control[] Descendants(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x))).ToArray(); }
-    static bool Shows(Form form, string text) { return Descendants(form).Any(c => c.Text == text); }
+    internal static Control[] Descendants(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x))).ToArray(); }
+    internal static bool Shows(Form form, string text) { return Descendants(form).Any(c => c.Text == text); }
 
     [Fact]
     public void StartsBothBuddiesInTheirSavedOutfitsWithTheirMenu() {
