@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Drawing;
 using System.Windows.Forms;
 using Xunit;
 
@@ -82,6 +85,72 @@ public class PairContextTests {
             }
             Assert.True(spoke);
         }
+    }
+
+    static ToolStripMenuItem Item(ToolStripItemCollection items, string text) { return items.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(text)); }
+
+    [Fact]
+    public void AMomentFromTheMenuCountsAndPaysWhileOneAboveTheBondLevelStaysLocked() {
+        bool overview;
+        using (PairContext pair = Start(new PairSettings { Moments = false }, out overview)) {
+            ContextMenuStrip menu = pair.MenuFor(pair.Felix);
+            menu.Show(pair.Felix, Point.Empty); menu.Close();
+            Assert.False(Item(menu.Items, "Hold paws").Enabled);
+            EconomyState before = pair.Economy.Snapshot();
+            Item(menu.Items, "Meet up + wave").PerformClick();
+            for (DateTime until = DateTime.Now.AddSeconds(40); pair.Economy.Snapshot().Interactions == before.Interactions && DateTime.Now < until; System.Threading.Thread.Sleep(20))
+                Application.DoEvents();
+            EconomyState after = pair.Economy.Snapshot();
+            Assert.Equal(before.Interactions + 1, after.Interactions);
+            Assert.Equal(before.Balance + before.InteractionReward, after.Balance);
+        }
+    }
+
+    [Fact]
+    public void MenuSizeWanderAndNamesChangeTheBuddiesAndPairXml() {
+        bool overview;
+        using (PairContext pair = Start(new PairSettings(), out overview)) {
+            ContextMenuStrip menu = pair.MenuFor(pair.Ravi);
+            int width = pair.Ravi.Width;
+            Item(Item(menu.Items, "Size").DropDownItems, "Tiny").PerformClick();
+            Item(menu.Items, "Wander around").PerformClick();
+            Item(menu.Items, "Show their names").PerformClick();
+            Assert.True(pair.Ravi.Width < width);
+            PairSettings saved = Storage.Read<PairSettings>(Paths.Config("pair.xml"));
+            Assert.Equal(0, saved.Size);
+            Assert.False(saved.Wander);
+            Assert.False(saved.Names);
+        }
+    }
+
+    // Quit ends Main, which saves where the pair stands; Controls + preview hands Read-me.html to
+    // the browser that BROWSER names.
+    [Fact]
+    public void QuitSavesThePositionsAndControlsOpensTheGuide() {
+        if (Directory.Exists(Paths.Data)) Directory.Delete(Paths.Data, true);
+        string opened = Path.Combine(Path.GetTempPath(), "felixravi-browser.txt"), browser = opened + ".sh";
+        File.Delete(opened);
+        File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" > " + opened + "\n");
+        Process.Start("chmod", "+x " + browser).WaitForExit();
+        Environment.SetEnvironmentVariable("BROWSER", browser);
+        using (Timer quit = new Timer { Interval = 300 }) {
+            quit.Tick += delegate {
+                OverviewPanel shown = Application.OpenForms.OfType<OverviewPanel>().FirstOrDefault();
+                if (shown != null) { shown.Close(); return; }
+                Buddy ravi = Application.OpenForms.OfType<Buddy>().FirstOrDefault(b => b.Name == "Ravi");
+                if (ravi == null) return;
+                quit.Stop();
+                ContextMenuStrip menu = ((PairContext)typeof(Buddy).GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ravi)).MenuFor(ravi);
+                ravi.X = 321;
+                Item(menu.Items, "Controls + preview").PerformClick();
+                Item(menu.Items, "Quit Felix + Ravi").PerformClick();
+            };
+            quit.Start();
+            typeof(PairContext).Assembly.EntryPoint.Invoke(null, null);
+        }
+        Assert.Equal(321, Storage.Read<PairSettings>(Paths.Config("pair.xml")).RaviX);
+        for (DateTime until = DateTime.Now.AddSeconds(10); !File.Exists(opened) && DateTime.Now < until; System.Threading.Thread.Sleep(50)) { }
+        Assert.Equal(Path.Combine(Paths.Root, "Read-me.html"), File.ReadAllText(opened).Trim());
     }
 }
 }
