@@ -74,7 +74,7 @@ public class LifeTests {
             Assert.Equal(8, bought.Life.HomeOwned & 8);
             Assert.Equal(8, bought.Life.HomePlaced & 8);
             Assert.True(bought.Life.HomeVisible);
-            for (DateTime until = DateTime.Now.AddSeconds(5); !pair.Home.Visible && DateTime.Now < until; System.Threading.Thread.Sleep(20)) Application.DoEvents();
+            RunUntil(() => pair.Home.Visible, 5);
             Assert.True(pair.Home.Visible);
         }
     }

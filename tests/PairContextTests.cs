@@ -87,6 +87,10 @@ public class PairContextTests {
         }
     }
 
+    // Runs the program's messages until done() or the time runs out.
+    internal static void RunUntil(Func<bool> done, int seconds) {
+        for (DateTime until = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < until; System.Threading.Thread.Sleep(20)) Application.DoEvents();
+    }
     static ToolStripMenuItem Item(ToolStripItemCollection items, string text) { return items.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(text)); }
 
     [Fact]
@@ -98,8 +102,7 @@ public class PairContextTests {
             Assert.False(Item(menu.Items, "Hold paws").Enabled);
             EconomyState before = pair.Economy.Snapshot();
             Item(menu.Items, "Meet up + wave").PerformClick();
-            for (DateTime until = DateTime.Now.AddSeconds(40); pair.Economy.Snapshot().Interactions == before.Interactions && DateTime.Now < until; System.Threading.Thread.Sleep(20))
-                Application.DoEvents();
+            RunUntil(() => pair.Economy.Snapshot().Interactions != before.Interactions, 40);
             EconomyState after = pair.Economy.Snapshot();
             Assert.Equal(before.Interactions + 1, after.Interactions);
             Assert.Equal(before.Balance + before.InteractionReward, after.Balance);

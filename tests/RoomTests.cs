@@ -1,18 +1,12 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using static ZalveRia.Tests.PairContextTests;
 
 namespace ZalveRia.Tests {
 public class RoomTests {
-    // Runs the program's messages until done() or the time runs out.
-    static void RunUntil(Func<bool> done, int seconds) {
-        for (DateTime until = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < until; Thread.Sleep(20)) Application.DoEvents();
-    }
-
     // Expressions + weather: a face tried on Ravi shows on Ravi only; a weather preview plays to its end and pays nothing.
     [Fact]
     public void FacePreviewShowsOnTheChosenBuddyAndAWeatherPreviewPaysNothing() {
