@@ -361,6 +361,7 @@ namespace ZalveRia
             if (Capture || !Dragging) return;
             Dragging = false;
             Clamp();
+            if (moved) owner.SaveAnchor(this);
             SetMood(Mood.Idle, 0);
             NextWalk = owner.Now + 4;
             owner.Save();

@@ -105,7 +105,11 @@ namespace ZalveRia
         private void Add(Control child) { child.Width = ContentWidth; content.Controls.Add(child); }
         private void Title(string text, int size, int height)
         {
-            Add(new Label { Text = text, Height = height, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Font = new Font("Tahoma", size, size > 11 ? FontStyle.Bold : FontStyle.Regular) });
+            Font font = new Font("Tahoma", size, size > 11 ? FontStyle.Bold : FontStyle.Regular);
+            Label label = new Label { Text = text, Height = height, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Font = font };
+            // A label does not dispose a font it was given, so the font goes with the label.
+            label.Disposed += (a, b) => font.Dispose();
+            Add(label);
         }
         private Button Button(string name, Action action, bool strong = false)
         {

@@ -169,11 +169,11 @@ internal sealed class PairContext : ApplicationContext {
         // The first automatic moment can come 13 seconds after start at the earliest.
         nextMoment = Now + 13;
         timer = new Timer(); timer.Interval = 33; timer.Tick += delegate { Tick(); }; timer.Start();
-        // Saving before the marker is written means that once the marker exists, the current
-        // pair.xml already holds the migrated settings.
+        // Saving before the marker is written, and writing it only once pair.xml exists, means that
+        // once the marker exists, the current pair.xml already holds the migrated settings.
         Save();
         try {
-            if (!File.Exists(marker)) File.WriteAllText(marker, "Pair settings migration completed.");
+            if (!File.Exists(marker) && File.Exists(settings)) File.WriteAllText(marker, "Pair settings migration completed.");
         } catch (IOException) { } catch (UnauthorizedAccessException) { }
         progress(100, "Ready to keep you company");
         // BeginInvoke defers the overview until the message loop runs, so the constructor returns
