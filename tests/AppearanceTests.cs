@@ -47,7 +47,7 @@ public class AppearanceTests {
             if (c.Request.Url.AbsolutePath == "/v1/search") body = c.Request.QueryString["name"] == "Oslo" ? "{\"results\":[{\"name\":\"Oslo\",\"latitude\":59.91,\"longitude\":10.75,\"country\":\"Norway\",\"admin1\":\"Oslo\"}]}" : "{}";
             else { Interlocked.Increment(ref requests); query = c.Request.Url.Query; if (failing) c.Response.StatusCode = 500;
                 body = "{\"current\":{\"time\":\"" + DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm") + "\",\"temperature_2m\":3.4,\"weather_code\":61,\"is_day\":0}}"; }
-            byte[] b = Encoding.UTF8.GetBytes(body); c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } catch (Exception) { } };
+            byte[] b = Encoding.UTF8.GetBytes(body); c.Response.ContentLength64 = b.Length; c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } catch (Exception) { } };
         server.BeginGetContext(serve, null);
         try {
             string root = "http://127.0.0.1:" + port + "/v1/";
