@@ -211,8 +211,8 @@ namespace ZalveRia
             }
             if (!Dragging && !coordinated)
             {
-                // Mood 0 is idle; gestures and walks begin only from idle.
-                if ((int)mood == 0 && now >= nextGesture)
+                // Gestures and walks begin only from idle.
+                if (mood == Mood.Idle && now >= nextGesture)
                 {
                     nextGesture = now + 24 + owner.Random.NextDouble() * 18;
                     int affectionMood = owner.MoodFor(this);
@@ -225,7 +225,7 @@ namespace ZalveRia
                     else if (affectionMood == 2) SetMood(Mood.Sleep, 4);
                     else if (affectionMood == 1) SetMood(Mood.Happy, 2.5);
                 }
-                if ((int)mood == 0 && owner.Settings.Wander && !owner.Pinned(this) && now >= NextWalk) { Direction = owner.Random.Next(2) == 0 ? -1 : 1; SetMood(Mood.Walk, 2 + owner.Random.NextDouble() * 3); }
+                if (mood == Mood.Idle && owner.Settings.Wander && !owner.Pinned(this) && now >= NextWalk) { Direction = owner.Random.Next(2) == 0 ? -1 : 1; SetMood(Mood.Walk, 2 + owner.Random.NextDouble() * 3); }
                 if (mood == Mood.Walk && owner.Settings.Wander && !owner.Pinned(this))
                 {
                     X += Direction * 27 * Scale * owner.Pace * LifeRules.Speed(owner.MoodFor(this)) * dt;
@@ -250,7 +250,7 @@ namespace ZalveRia
             // Save comes after the DPI scale, so the restore below undoes only the sprite
             // transforms and the world props keep the scale.
             System.Drawing.Drawing2D.GraphicsState state = g.Save();
-            double stretch = (int)mood == 0 ? LifeRules.Stretch(owner.Now, Name == "Felix" ? 0 : 1, owner.Quiet) : 0;
+            double stretch = mood == Mood.Idle ? LifeRules.Stretch(owner.Now, Name == "Felix" ? 0 : 1, owner.Quiet) : 0;
             // The stretch pivots at (128, 303), the feet, so the sprite squashes and stretches
             // without leaving the ground.
             if (stretch > 0) { g.TranslateTransform(128, 303); g.ScaleTransform((float)(1 - 0.035 * stretch), (float)(1 + 0.025 * stretch)); g.TranslateTransform(-128, -303); }

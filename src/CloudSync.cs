@@ -190,9 +190,9 @@ namespace ZalveRia
             Dictionary<string, object> data = Obj(value);
             long revision = Convert.ToInt64(data["revision"]);
             string payload = Text(data, "payload");
-            // Rejects revisions below 1 and payloads over 65536 UTF-8 bytes, counted in bytes, not
-            // characters.
-            if (revision < 1L || Encoding.UTF8.GetByteCount(payload) > 65536)
+            // Rejects revisions below 1 and payloads over PortableSave.MaxBytes UTF-8 bytes, counted
+            // in bytes, not characters.
+            if (revision < 1L || Encoding.UTF8.GetByteCount(payload) > PortableSave.MaxBytes)
             {
                 throw new InvalidDataException("The cloud save is invalid.");
             }

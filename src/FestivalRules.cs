@@ -37,9 +37,9 @@ namespace ZalveRia
             // Totals are capped at one trillion, the same ceiling Credit and Complete clamp to, so
             // a saved value above it can only come from an edited file.
             foreach (long value in new[] { h.Candy, h.CandyEarned, h.CandySpent, h.GamesCompleted })
-                if (value < 0 || value > 1000000000000L) throw new ArgumentException("Check the saved candy amounts.");
+                if (value < 0 || value > EconomyLedger.Limit) throw new ArgumentException("Check the saved candy amounts.");
             for (int i = 0; i < 4; i++)
-                if (h.GamePlays[i] < 0 || h.GamePlays[i] > 1000000000000L || h.GameBest[i] < 0 || h.GameBest[i] > MaxScores[i])
+                if (h.GamePlays[i] < 0 || h.GamePlays[i] > EconomyLedger.Limit || h.GameBest[i] < 0 || h.GameBest[i] > MaxScores[i])
                     throw new ArgumentException("Check the saved game scores.");
             // Prices are checked only after the length check above has guaranteed exactly eight
             // entries.
@@ -85,9 +85,9 @@ namespace ZalveRia
         /// </summary>
         internal static long Credit(LifeState h, int amount)
         {
-            long actual = Math.Min(amount, 1000000000000L - h.Candy);
+            long actual = Math.Min(amount, EconomyLedger.Limit - h.Candy);
             h.Candy += actual;
-            h.CandyEarned = Math.Min(1000000000000L, h.CandyEarned + actual);
+            h.CandyEarned = Math.Min(EconomyLedger.Limit, h.CandyEarned + actual);
             return actual;
         }
 
@@ -104,8 +104,8 @@ namespace ZalveRia
             // The eight receipt slots form a ring, so the ninth new receipt overwrites the oldest.
             h.RecentGameTokens[h.GameTokenCursor] = token;
             h.GameTokenCursor = (h.GameTokenCursor + 1) % 8;
-            h.GamesCompleted = Math.Min(1000000000000L, h.GamesCompleted + 1);
-            h.GamePlays[game] = Math.Min(1000000000000L, h.GamePlays[game] + 1);
+            h.GamesCompleted = Math.Min(EconomyLedger.Limit, h.GamesCompleted + 1);
+            h.GamePlays[game] = Math.Min(EconomyLedger.Limit, h.GamePlays[game] + 1);
             h.GameBest[game] = Math.Max(h.GameBest[game], score);
             return Credit(h, reward);
         }
@@ -141,7 +141,7 @@ namespace ZalveRia
                 if ((h.EventAvailable & (1 << id)) == 0) throw new InvalidOperationException("That costume is currently unavailable.");
                 if (h.EventPrices[id] != displayedPrice) throw new InvalidOperationException("The price changed. Preview the costume again.");
                 if (h.Candy < h.EventPrices[id]) throw new InvalidOperationException("Earn " + (h.EventPrices[id] - h.Candy).ToString() + " more Candy in the arcade.");
-                h.Candy -= h.EventPrices[id]; h.CandySpent = Math.Min(1000000000000L, h.CandySpent + h.EventPrices[id]); h.EventOwned |= (1 << id);
+                h.Candy -= h.EventPrices[id]; h.CandySpent = Math.Min(EconomyLedger.Limit, h.CandySpent + h.EventPrices[id]); h.EventOwned |= (1 << id);
             }
             // A costume that is already owned is equipped for free. Owned costumes skip the
             // availability check, so they stay wearable after leaving the shop.

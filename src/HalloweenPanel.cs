@@ -189,7 +189,7 @@ namespace ZalveRia
                             Value = value, Width = 490, ThousandsSeparator = true };
                         root.Controls.Add(n); return n;
                     };
-                    NumericUpDown balance = number("Candy balance", s.Candy, 1000000000000L);
+                    NumericUpDown balance = number("Candy balance", s.Candy, EconomyLedger.Limit);
                     NumericUpDown dailyReward = number("Daily Candy reward", s.CandyDailyReward, 1000000);
                     NumericUpDown[] prices = new NumericUpDown[5];
                     NumericUpDown[] decorPrices = new NumericUpDown[3];

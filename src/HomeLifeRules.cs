@@ -113,7 +113,7 @@ internal static class LifeRules {
         if (s.FelixSize < 60 || s.FelixSize > 140 || s.RaviSize < 60 || s.RaviSize > 140 ||
             s.FelixAnchorX < 0 || s.FelixAnchorX > 10000 || s.FelixAnchorY < 0 || s.FelixAnchorY > 10000 ||
             s.RaviAnchorX < 0 || s.RaviAnchorX > 10000 || s.RaviAnchorY < 0 || s.RaviAnchorY > 10000 ||
-            s.OfferedSnack < 0 || s.OfferedSnack > 2 || s.RoomVisits < 0 || s.RoomVisits > 1000000000000L) throw new ArgumentException("Check their comfort and room settings.");
+            s.OfferedSnack < 0 || s.OfferedSnack > 2 || s.RoomVisits < 0 || s.RoomVisits > EconomyLedger.Limit) throw new ArgumentException("Check their comfort and room settings.");
         FestivalRules.Validate(s);
         HomeLifeRules.Validate(s);
         NightRules.Validate(s);
@@ -121,14 +121,14 @@ internal static class LifeRules {
         Counts(s.MomentCounts, 10); Counts(s.SnackCounts, 3); Counts(s.OutfitCounts, 12);
         foreach (int p in s.HomePrices) if (p < 0 || p > 1000000) throw new ArgumentException("Home prices must be between 0 and 1,000,000.");
     }
-    private static void Counts(long[] values, int length) { if (values == null || values.Length != length) throw new ArgumentException("Check the saved preferences."); foreach (long v in values) if (v < 0 || v > 1000000000000L) throw new ArgumentException("A preference count is invalid."); }
-    internal static void Record(LifeState s,int moment,int snack) { s.LastMoment=moment; s.MomentCounts[moment-1]=Math.Min(1000000000000L,s.MomentCounts[moment-1]+1); if(moment==2)s.SnackCounts[snack]=Math.Min(1000000000000L,s.SnackCounts[snack]+1); }
-    internal static void RecordOutfit(LifeState s,int who,string key) { int n=Array.IndexOf(OutfitKeys,key); if(n>=0){int i=who*6+n;s.OutfitCounts[i]=Math.Min(1000000000000L,s.OutfitCounts[i]+1);} }
+    private static void Counts(long[] values, int length) { if (values == null || values.Length != length) throw new ArgumentException("Check the saved preferences."); foreach (long v in values) if (v < 0 || v > EconomyLedger.Limit) throw new ArgumentException("A preference count is invalid."); }
+    internal static void Record(LifeState s,int moment,int snack) { s.LastMoment=moment; s.MomentCounts[moment-1]=Math.Min(EconomyLedger.Limit,s.MomentCounts[moment-1]+1); if(moment==2)s.SnackCounts[snack]=Math.Min(EconomyLedger.Limit,s.SnackCounts[snack]+1); }
+    internal static void RecordOutfit(LifeState s,int who,string key) { int n=Array.IndexOf(OutfitKeys,key); if(n>=0){int i=who*6+n;s.OutfitCounts[i]=Math.Min(EconomyLedger.Limit,s.OutfitCounts[i]+1);} }
     /// <summary>
     /// Ties keep the index given by tie, because only a strictly larger count replaces it. Returns
     /// -1 until the counts in the range add up to at least 3.
     /// </summary>
-    private static int Favorite(long[] values,int offset,int count,int tie) { long total=0,best=values[offset+tie];int index=tie;for(int i=0;i<count;i++){total=Math.Min(1000000000000L,total+values[offset+i]); if(values[offset+i]>best){best=values[offset+i];index=i;}} return total>=3?index:-1; }
+    private static int Favorite(long[] values,int offset,int count,int tie) { long total=0,best=values[offset+tie];int index=tie;for(int i=0;i<count;i++){total=Math.Min(EconomyLedger.Limit,total+values[offset+i]); if(values[offset+i]>best){best=values[offset+i];index=i;}} return total>=3?index:-1; }
     internal static int FavoriteSnack(LifeState s,int who){return Favorite(s.SnackCounts,0,3,who==0?1:0);}
     /// <summary>
     /// Moment counts are zero-based, but moment ids start at 1.
@@ -251,7 +251,7 @@ internal static class LifeRules {
             // choices on pages 3 and 7.
             if (s.StoryNode < -1 || s.StoryNode > 14 || s.StorySeat < -1 || s.StorySeat > 2 ||
                 s.StoryPlan < -1 || s.StoryPlan > 1 || s.StoryStarter < 0 || s.StoryStarter > 1 ||
-                s.StoryRuns < 0 || s.StoryRuns > 1000000000000L ||
+                s.StoryRuns < 0 || s.StoryRuns > EconomyLedger.Limit ||
                 s.StoryFirstSeat < -1 || s.StoryFirstSeat > 2 || s.StoryFirstPlan < -1 || s.StoryFirstPlan > 1)
                 throw new ArgumentException("Check the saved story page.");
             if (s.StoryDay == null) s.StoryDay = "";
@@ -423,7 +423,7 @@ internal static class LifeRules {
                     Keep(s, 4, day);
                 }
                 // Capped at the same limit that Validate allows.
-                s.StoryRuns = Math.Min(1000000000000L, s.StoryRuns + 1);
+                s.StoryRuns = Math.Min(EconomyLedger.Limit, s.StoryRuns + 1);
                 // Setting -1 marks no episode in progress, so Start can begin a new one.
                 s.StoryNode = -1;
             }

@@ -26,7 +26,7 @@ namespace ZalveRia
             foreach (int p in s.NightDecorPrices)
                 if (p < 0 || p > 1000000) throw new ArgumentException("Decoration prices must be between 0 and 1,000,000.");
             if (s.NightNode < -1 || s.NightNode > LastPage || s.NightStarter < 0 || s.NightStarter > 1 ||
-                s.NightRuns < 0 || s.NightRuns > 1000000000000L || s.NightChoice < -1 || s.NightChoice > 1 ||
+                s.NightRuns < 0 || s.NightRuns > EconomyLedger.Limit || s.NightChoice < -1 || s.NightChoice > 1 ||
                 s.NightGift < -1 || s.NightGift > 1 || s.NightFirstChoice < -1 || s.NightFirstChoice > 1 ||
                 s.NightFirstGift < -1 || s.NightFirstGift > 1)
                 throw new ArgumentException("Check the saved Halloween story page.");
@@ -77,7 +77,7 @@ namespace ZalveRia
             int price = s.NightDecorPrices[id];
             if (price != shownPrice) throw new InvalidOperationException("The price changed. Look at the decoration again.");
             if (s.Candy < price) throw new InvalidOperationException("Earn " + (price - s.Candy) + " more Candy from clues, quests or the arcade.");
-            s.Candy -= price; s.CandySpent = Math.Min(1000000000000L, s.CandySpent + price); s.NightDecorOwned |= 1 << id;
+            s.Candy -= price; s.CandySpent = Math.Min(EconomyLedger.Limit, s.CandySpent + price); s.NightDecorOwned |= 1 << id;
         }
 
         internal static void ToggleDecor(LifeState s, int id)
@@ -114,7 +114,7 @@ namespace ZalveRia
             {
                 // Only the first finished run keeps its choices and day; replays are counted.
                 if (s.NightRuns == 0) { s.NightFirstChoice = s.NightChoice; s.NightFirstGift = s.NightGift; s.NightDay = day; }
-                s.NightRuns = Math.Min(1000000000000L, s.NightRuns + 1);
+                s.NightRuns = Math.Min(EconomyLedger.Limit, s.NightRuns + 1);
                 s.NightNode = -1;
             }
             else s.NightNode++;

@@ -141,7 +141,7 @@ namespace ZalveRia {
       var daily = Number(s.DailyReward, 1000000);
       // The balance allows up to 10^12 and is read back as a long; the other fields stay within an
       // int.
-      var balance = Number(s.Balance, 1000000000000L);
+      var balance = Number(s.Balance, EconomyLedger.Limit);
       var dailyEnabled = new CheckBox { Text="Enabled", Checked=s.DailyEnabled, AutoSize=true };
       Row(table, "Currency name", currency);
       Row(table, "Per completed interaction", interaction);
