@@ -37,12 +37,12 @@ namespace ZalveRia
                 "Your Halloween theme is still a toggle.", 52);
             wallet = new Label { Width = 550, Height = 35, Font = new Font("Tahoma", 17, FontStyle.Bold) };
             root.Controls.Add(wallet);
-            LifeState s0 = pair.Economy.Snapshot().Life;
-            theme = new CheckBox { Text = "Halloween theme · on / off", Checked = s0.HalloweenEnabled,
+            LifeState saved = pair.Economy.Snapshot().Life;
+            theme = new CheckBox { Text = "Halloween theme · on / off", Checked = saved.HalloweenEnabled,
                 Width = 550, Height = 42 };
             root.Controls.Add(theme);
             addText("Seasonal mood reactions (with the theme on)", 27);
-            mood = Choice(FestivalRules.MoodNames, s0.EventMood);
+            mood = Choice(FestivalRules.MoodNames, saved.EventMood);
             root.Controls.Add(mood);
             Action save = () =>
             {
@@ -86,7 +86,7 @@ namespace ZalveRia
             root.Controls.Add(preview);
             addText("Dress a companion · one unlock covers both", 27);
             actor = Choice(new[] { "Felix", "Ravi" }, 0);
-            costume = Choice(FestivalRules.CostumeNames, s0.FelixCostume);
+            costume = Choice(FestivalRules.CostumeNames, saved.FelixCostume);
             root.Controls.Add(actor); root.Controls.Add(costume);
             price = new Label { Width = 550, Height = 42 };
             root.Controls.Add(price);

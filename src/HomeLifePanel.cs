@@ -218,8 +218,8 @@ internal sealed class StoryCast : Control {
         float size = Math.Min(155F, Height - 14F);
         float firstX = (Width - size * 2F - 38F) / 2F;
         for (int i = 0; i < 2; i++) {
-            string pet = i == 0 ? "felix" : "ravi";
-            string avatar = i == 0 ? State.FelixOutfit : State.RaviOutfit;
+            string who = i == 0 ? "felix" : "ravi";
+            string outfit = i == 0 ? State.FelixOutfit : State.RaviOutfit;
             string accessory = i == 0 ? State.FelixAccessory : State.RaviAccessory;
             int costume = i == 0 ? State.Life.FelixCostume : State.Life.RaviCostume;
             GraphicsState st = g.Save();
@@ -230,12 +230,12 @@ internal sealed class StoryCast : Control {
             RectangleF dst = new RectangleF(0F, 0F, size, size);
             // Only the third 256-pixel row of each atlas is drawn.
             Rectangle body = new Rectangle(0, 2 * 256, 256, 256);
-            g.DrawImage(Load(Wardrobe.Atlas(pet, avatar)), dst, body, GraphicsUnit.Pixel);
-            ExpressionArt.Draw(g, pet, Actor == i ? Face : 0, 2, 0, dst);
+            g.DrawImage(Load(Wardrobe.Atlas(who, outfit)), dst, body, GraphicsUnit.Pixel);
+            ExpressionArt.Draw(g, who, Actor == i ? Face : 0, 2, 0, dst);
             // Layers are drawn base, face, costume, then accessory; a costume of 0 and an
             // accessory of "none" are skipped.
-            if (costume > 0) g.DrawImage(Load(Wardrobe.CostumeAtlas(pet, costume)), dst, body, GraphicsUnit.Pixel);
-            if (accessory != "none") g.DrawImage(Load(Wardrobe.AccessoryAtlas(pet, accessory)), dst, body, GraphicsUnit.Pixel);
+            if (costume > 0) g.DrawImage(Load(Wardrobe.CostumeAtlas(who, costume)), dst, body, GraphicsUnit.Pixel);
+            if (accessory != "none") g.DrawImage(Load(Wardrobe.AccessoryAtlas(who, accessory)), dst, body, GraphicsUnit.Pixel);
             g.Restore(st);
         }
     }

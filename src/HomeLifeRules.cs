@@ -197,8 +197,8 @@ internal static class LifeRules {
         return "Snack: "+(snack<0?"still learning — share 3 cookies":SnackNames[snack])+"\r\nActivity: "+(activity<0?"still learning — finish 3 moments":MomentNames[activity-1])+"\r\nOutfit: "+(outfit<0?"still learning — choose 3 looks":OutfitNames[outfit]);
     }
     internal static string[] FamiliarLines(LifeState s,int moment) {
-        if(moment==2){int fav=FavoriteSnack(s,0),ravi=FavoriteSnack(s,1);
-            return new[]{fav==s.SnackKind?"You remembered my favorite cookie!":"A "+SnackNames[s.SnackKind].ToLowerInvariant()+" for us?",ravi==s.SnackKind?"My favorite. You remembered. :3":"Better when we share it."};}
+        if(moment==2){int felix=FavoriteSnack(s,0),ravi=FavoriteSnack(s,1);
+            return new[]{felix==s.SnackKind?"You remembered my favorite cookie!":"A "+SnackNames[s.SnackKind].ToLowerInvariant()+" for us?",ravi==s.SnackKind?"My favorite. You remembered. :3":"Better when we share it."};}
         if(FavoriteActivity(s,0)==moment||FavoriteActivity(s,1)==moment)
             return new[]{FavoriteActivity(s,0)==moment?"This is my favorite little moment.":"You look happy, Ravi.",FavoriteActivity(s,1)==moment?"My favorite, with my favorite company.":"I remembered what you like. :3"};
         return null;

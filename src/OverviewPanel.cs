@@ -17,7 +17,7 @@ namespace ZalveRia
         private readonly List<Label> rewardLabels = new List<Label>();
         private readonly Timer refreshTimer;
         private readonly Timer statusTimer;
-        private Panel sidebar, content;
+        private Panel tabBar, content;
         private Label clockLabel, batteryLabel, weatherLabel, weatherDetail, brandLabel, versionLabel;
         private OverviewButton themeSwitch;
         private ThemeFade themeFade;
@@ -42,9 +42,9 @@ namespace ZalveRia
             versionLabel = new Label { Text = "2.1.0", AutoSize = false, Dock = DockStyle.Right, Width = 80, ForeColor = Color.White, BackColor = Color.Transparent, TextAlign = ContentAlignment.MiddleRight };
             title.Controls.Add(versionLabel);
 
-            sidebar = new Panel { Dock = DockStyle.Top, Height = 56, Padding = new Padding(10, 6, 10, 6), BackColor = SoftTheme.Surface };
+            tabBar = new Panel { Dock = DockStyle.Top, Height = 56, Padding = new Padding(10, 6, 10, 6), BackColor = SoftTheme.Surface };
             FlowLayoutPanel tabs = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty, BackColor = Color.Transparent };
-            sidebar.Controls.Add(tabs);
+            tabBar.Controls.Add(tabs);
             string[] labels = { "Home", "Together", "Your space" };
             for (int tab = 0; tab < 3; tab++)
             {
@@ -69,7 +69,7 @@ namespace ZalveRia
             statusbar.Controls.Add(status); status.BringToFront();
 
             content = new Panel { Dock = DockStyle.Fill, BackColor = BackColor };
-            Controls.Add(content); Controls.Add(statusbar); Controls.Add(sidebar); Controls.Add(title);
+            Controls.Add(content); Controls.Add(statusbar); Controls.Add(tabBar); Controls.Add(title);
             content.BringToFront();
             TableLayoutPanel header = new TableLayoutPanel { Dock = DockStyle.Top, Height = 92, ColumnCount = 3, RowCount = 1, Padding = new Padding(12, 10, 12, 5) };
             header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 23));
@@ -153,10 +153,10 @@ namespace ZalveRia
             // ShowPage rebuilds every page control, so the new palette is picked up by the freshly
             // created labels and cards.
             SoftTheme.Dark = dark; shownDark = dark; shownHalloween = SoftTheme.Halloween; ShowPage(selected);
-            SoftTheme.Apply(this); sidebar.BackColor = SoftTheme.Surface; brandLabel.ForeColor = versionLabel.ForeColor = SoftTheme.HeaderText;
+            SoftTheme.Apply(this); tabBar.BackColor = SoftTheme.Surface; brandLabel.ForeColor = versionLabel.ForeColor = SoftTheme.HeaderText;
             clockLabel.ForeColor = batteryLabel.ForeColor = weatherLabel.ForeColor = SoftTheme.Ink; weatherDetail.ForeColor = SoftTheme.Muted;
             foreach (OverviewCard card in statusCards) { card.Fill = SoftTheme.Input; card.Invalidate(); }
-            viewport.AutoScrollPosition = new Point(-scroll.X, -scroll.Y); UpdateStatus(); Native.StyleWindow(Handle); sidebar.BackColor = SoftTheme.Surface; Invalidate(true);
+            viewport.AutoScrollPosition = new Point(-scroll.X, -scroll.Y); UpdateStatus(); Native.StyleWindow(Handle); tabBar.BackColor = SoftTheme.Surface; Invalidate(true);
             // ThemeFade takes the old bitmap. If its constructor throws, the bitmap is freed here
             // instead.
             if (old != null) try { themeFade = new ThemeFade(this, old); } catch { old.Dispose(); }

@@ -40,22 +40,22 @@ namespace ZalveRia {
     internal EconomyStore():this(OwnerCrypto.Derive){}
     readonly string walletPath=Paths.Config("economy-v7.xml");
     internal EconomyStore(Func<string,byte[],int,byte[]> derive){
-      string modern=Paths.Config("economy-v6.xml");
+      string v6=Paths.Config("economy-v6.xml");
       string v5=Paths.Config("economy-v5.xml");string v4=Paths.Config("economy-v4.xml");string v3=Paths.Config("economy-v3.xml");string v2=Paths.Config("economy-v2.xml");string path=Paths.Config("economy.xml");
       // True only when no current file exists but an older one does. This migration is then saved
       // to the current file.
-      bool firstV5=!File.Exists(walletPath)&&(File.Exists(modern)||File.Exists(v5)||File.Exists(v4)||File.Exists(v3)||File.Exists(v2)||File.Exists(path));
+      bool migrating=!File.Exists(walletPath)&&(File.Exists(v6)||File.Exists(v5)||File.Exists(v4)||File.Exists(v3)||File.Exists(v2)||File.Exists(path));
       // Loads the newest file present. If none exists, Read returns a default state.
-      string source=File.Exists(walletPath)?walletPath:(File.Exists(modern)?modern:(File.Exists(v5)?v5:(File.Exists(v4)?v4:(File.Exists(v3)?v3:(File.Exists(v2)?v2:path)))));
+      string source=File.Exists(walletPath)?walletPath:(File.Exists(v6)?v6:(File.Exists(v5)?v5:(File.Exists(v4)?v4:(File.Exists(v3)?v3:(File.Exists(v2)?v2:path)))));
       ledger=new EconomyLedger(Read<EconomyState>(source));
       // Adds mask bits 7 to 9, which reward moments 8 to 10, only when migrating from
       // economy-v2.xml or economy.xml.
-      if(firstV5&&!File.Exists(modern)&&!File.Exists(v5)&&!File.Exists(v4)&&!File.Exists(v3))ledger.State.RewardedMoments|=896;
+      if(migrating&&!File.Exists(v6)&&!File.Exists(v5)&&!File.Exists(v4)&&!File.Exists(v3))ledger.State.RewardedMoments|=896;
       int old=ledger.State.Memories;
       ledger.Reconcile(Today);
       // Writes back only on a migration or when Reconcile unlocked new memories, to avoid a
       // rewrite on every start.
-      if(firstV5||old!=ledger.State.Memories)Write(walletPath,ledger.State);
+      if(migrating||old!=ledger.State.Memories)Write(walletPath,ledger.State);
       Owner=new OwnerAuth(Read<OwnerAuthState>(Paths.Config("owner-pin.xml")),v=>Write(Paths.Config("owner-pin.xml"),v),derive,UtcMillis);
     }
     static T Read<T>(string path)where T:new(){

@@ -208,11 +208,11 @@ internal sealed class PairContext : ApplicationContext {
             try {
                 // Event codes 1 to 3 index Shop.Reactions. Code 4 builds a Ravi-first line,
                 // and any code above 4 builds a Felix-first line.
-                int event_ = Economy.TakeStyleReaction();
-                if (event_ > 0) PlayStyleReaction(event_ <= 3 ? Shop.Reactions[event_ - 1] : new StyleReaction {
-                    FirstWho = event_ == 4 ? "ravi" : "felix",
-                    First = event_ == 4 ? "Your favorite look. I remember." : "You chose your favorite outfit.",
-                    Second = event_ == 4 ? "You noticed again. :3" : "Of course you would remember. :3" });
+                int code = Economy.TakeStyleReaction();
+                if (code > 0) PlayStyleReaction(code <= 3 ? Shop.Reactions[code - 1] : new StyleReaction {
+                    FirstWho = code == 4 ? "ravi" : "felix",
+                    First = code == 4 ? "Your favorite look. I remember." : "You chose your favorite outfit.",
+                    Second = code == 4 ? "You noticed again. :3" : "Of course you would remember. :3" });
             } catch (Exception) { nextStylePoll = now + 15; }
         }
         if (Settings.Reactions && now >= nextAppPoll) {

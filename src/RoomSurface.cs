@@ -59,10 +59,9 @@ namespace ZalveRia {
       // 0, sliding both characters from their idle spot to the routine spot.
       double visit=Kind==0?0:Math.Min(1,Elapsed/2.0);			for(int i=0;i<2;i++){
         bool bedroom=Kind==2||Kind==5;
-        // endX holds the idle x and endY the target x despite its name; x is interpolated between
-        // them.
-        double endX=i==0?230:440,endY=bedroom?Box(2).X+(i==0?-12:117):Kind==4&&(life.HomePlaced&2)!=0?Box(1).X+(i==0?-50:75):WeatherRules.Umbrella(SceneWeather)?(i==0?350:429):(i==0?315:465);
-        float x=(float)(endX+(endY-endX)*visit),y=bedroom?(float)(Box(2).Y-81):Kind==4&&(life.HomePlaced&2)!=0?(float)(Box(1).Bottom-190):310f;
+        // x is interpolated between the idle x and the target x.
+        double idleX=i==0?230:440,targetX=bedroom?Box(2).X+(i==0?-12:117):Kind==4&&(life.HomePlaced&2)!=0?Box(1).X+(i==0?-50:75):WeatherRules.Umbrella(SceneWeather)?(i==0?350:429):(i==0?315:465);
+        float x=(float)(idleX+(targetX-idleX)*visit),y=bedroom?(float)(Box(2).Y-81):Kind==4&&(life.HomePlaced&2)!=0?(float)(Box(1).Bottom-190):310f;
 				// Clamping keeps the whole sprite inside the room; mood selects the atlas row and
 				// frame one of 12 columns at 8 frames per second, frozen at 0 under
 				// QuietAnimations.
@@ -80,7 +79,7 @@ namespace ZalveRia {
         g.Restore(state);
         if(bedroom&&Elapsed>2)PixelArt.Prop(g,life.HalloweenEnabled?"halloween/decor/blanket.png":"pixel/world/blanket.png",new RectangleF(x+38,baseY+136,size-70,40));
         if(Kind==3&&Elapsed>2)PixelArt.World(g,"sparkle",new RectangleF(x+115,baseY+122,35,40));
-      }			if(Kind==6&&Elapsed>2){float dog=life.QuietAnimations?490:(float)(490+Math.Sin((Elapsed-2)*1.8)*65);PixelArt.World(g,"ball",new RectangleF(dog,463,36,36));}
+      }			if(Kind==6&&Elapsed>2){float ballX=life.QuietAnimations?490:(float)(490+Math.Sin((Elapsed-2)*1.8)*65);PixelArt.World(g,"ball",new RectangleF(ballX,463,36,36));}
       if(Kind==7&&Elapsed>2)PixelArt.World(g,"plushie",new RectangleF(462,439,66,66));
 			Art.Text(g,"FELIX + RAVI",15,Color.FromArgb(90,74,99),new RectangleF(24,18,220,36),FontStyle.Bold);
 			Art.Text(g,life.LampOn?"a little warmth":"a softer evening",14,Color.FromArgb(90,74,99),new RectangleF(620,18,300,36),FontStyle.Regular);}
