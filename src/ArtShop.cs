@@ -216,7 +216,7 @@ namespace ZalveRia
             // Counts set bits among the first eight memory flags; memory ids must fall in 0 to 7
             // for the total of 8 to match.
             int found=0; for(int i=0;i<8;i++) if((state.Memories&(1<<i))!=0) found++;
-            Add(root,new Label{Text=found.ToString()+" / 8 little memories",AutoSize=true,Dock=DockStyle.Fill,Font=new Font("Tahoma",21,FontStyle.Bold),Margin=new Padding(0,0,0,10)});
+            Add(root,new Label{Text=found+" / 8 little memories",AutoSize=true,Dock=DockStyle.Fill,Font=new Font("Tahoma",21,FontStyle.Bold),Margin=new Padding(0,0,0,10)});
             Add(root,new Label{Text="Collected together, saved on this device. Dates mark when a memory was recorded. Saved totals can recover the first-moment, 100-moment, and seven-claim pages.",AutoSize=true,Dock=DockStyle.Fill,Margin=new Padding(0,0,0,18)});
             foreach(ScrapMemory memory in pair.Shop.Memories)
             {
@@ -285,10 +285,10 @@ namespace ZalveRia
         {
             EconomyState state=pair.Economy.Snapshot();
             balance.Text=state.Balance.ToString("N0")+" "+state.Currency;
-            details.Text="+"+state.InteractionReward.ToString()+" per eligible completed shared moment\r\nCompleted interactions: "+state.Interactions.ToString("N0")+"   ·   Total earned: "+state.TotalEarned.ToString("N0")+"\r\nTotal spent: "+state.TotalSpent.ToString("N0");
+            details.Text="+"+state.InteractionReward+" per eligible completed shared moment\r\nCompleted interactions: "+state.Interactions.ToString("N0")+"   ·   Total earned: "+state.TotalEarned.ToString("N0")+"\r\nTotal spent: "+state.TotalSpent.ToString("N0");
             // The button's enabled state comes from CanClaim, and the status text below reads it
             // back to choose its message.
-            claim.Enabled=pair.Economy.CanClaim();claim.Text="Claim +"+state.DailyReward.ToString()+" "+state.Currency;
+            claim.Enabled=pair.Economy.CanClaim();claim.Text="Claim +"+state.DailyReward+" "+state.Currency;
             status.Text=!state.DailyEnabled?"Daily rewards are turned off.":claim.Enabled?"Your daily reward is ready.":"Daily reward claimed. A new one is available on the next local day.";
         }
     }

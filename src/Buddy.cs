@@ -135,7 +135,7 @@ namespace ZalveRia
             double bottom = Y + Height, center = X + Width / 2.0;
             // The life sizes are percentages; for example 0.82 x DPI 1.0 x ratio 1.0 x 90 / 100
             // gives a scale of 0.738.
-            Scale = Buddy.SizeFactors[owner.Settings.Size] * Art.Dpi * relativeSize * (owner.Life == null ? 1.0 : ((Name == "Felix" ? owner.Life.Life.FelixSize : owner.Life.Life.RaviSize) / 100.0));
+            Scale = SizeFactors[owner.Settings.Size] * Art.Dpi * relativeSize * (owner.Life == null ? 1.0 : ((Name == "Felix" ? owner.Life.Life.FelixSize : owner.Life.Life.RaviSize) / 100.0));
             // The drawing canvas is 256 x 330 units before scaling, which is a 256 px frame plus
             // 64 px for the bubble above and the name below.
             Size = new Size((int)Math.Ceiling(256 * Scale), (int)Math.Ceiling(330 * Scale));

@@ -60,7 +60,7 @@ namespace ZalveRia {
     /// Pays only up to the room left under Limit and returns the amount actually paid. For example,
     /// with Balance at Limit-5 and a reward of 20, it pays 5. TotalEarned is clamped on its own.
     /// </summary>
-    long Credit(int amount){long paid=Math.Min((long)amount,Limit-State.Balance);State.Balance+=paid;State.TotalEarned=Math.Min(Limit,State.TotalEarned+paid);return paid;}
+    long Credit(int amount){long paid=Math.Min(amount,Limit-State.Balance);State.Balance+=paid;State.TotalEarned=Math.Min(Limit,State.TotalEarned+paid);return paid;}
     internal long Complete(string token,int moment){return Complete(token,moment,DateTime.Today.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),State.Life.SnackKind);}
     internal long Complete(string token,int moment,string day){return Complete(token,moment,day,State.Life.SnackKind);}
     internal long Complete(string token,int moment,string day,int snack){

@@ -140,7 +140,7 @@ namespace ZalveRia
             {
                 if ((h.EventAvailable & (1 << id)) == 0) throw new InvalidOperationException("That costume is currently unavailable.");
                 if (h.EventPrices[id] != displayedPrice) throw new InvalidOperationException("The price changed. Preview the costume again.");
-                if (h.Candy < h.EventPrices[id]) throw new InvalidOperationException("Earn " + (h.EventPrices[id] - h.Candy).ToString() + " more Candy in the arcade.");
+                if (h.Candy < h.EventPrices[id]) throw new InvalidOperationException("Earn " + (h.EventPrices[id] - h.Candy) + " more Candy in the arcade.");
                 h.Candy -= h.EventPrices[id]; h.CandySpent = Math.Min(EconomyLedger.Limit, h.CandySpent + h.EventPrices[id]); h.EventOwned |= (1 << id);
             }
             // A costume that is already owned is equipped for free. Owned costumes skip the

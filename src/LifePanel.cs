@@ -83,7 +83,7 @@ namespace ZalveRia
 
             EconomyState economy = pair.Economy.Snapshot();
             int level = LifeRules.Level(economy.Interactions);
-            var title = Label("Level " + level.ToString() + " · " + LifeRules.LevelNames[level - 1], 39);
+            var title = Label("Level " + level + " · " + LifeRules.LevelNames[level - 1], 39);
             title.Font = new Font("Tahoma", 19f, FontStyle.Bold);
             page.Controls.Add(title);
             page.Controls.Add(Label(economy.Interactions.ToString("N0") + " completed moments · Progress stays when you take a break.", 42));
@@ -94,7 +94,7 @@ namespace ZalveRia
             // and 300 and 150 moments, the value is 250.
             var progress = new ProgressBar { Width = 570, Height = 16, Maximum = 1000, Value = level == 5 ? 1000 : (int)Math.Min(1000L, ((economy.Interactions - start) * 1000L) / (end - start)) };
             page.Controls.Add(progress);
-            page.Controls.Add(Label(level == 5 ? "Home with you: familiar greetings and all affection scenes unlocked." : (end - economy.Interactions).ToString() + " more completed moments to level " + (level + 1).ToString() + ".", 34));
+            page.Controls.Add(Label(level == 5 ? "Home with you: familiar greetings and all affection scenes unlocked." : (end - economy.Interactions) + " more completed moments to level " + (level + 1) + ".", 34));
 
             for (int who = 0; who < 2; who++)
             {
@@ -140,7 +140,7 @@ namespace ZalveRia
                 // loop's final value.
                 int capture = id;
                 bool unlocked = LifeRules.Unlocked(economy.Interactions, id);
-                var moment = Button(LifeRules.MomentNames[id - 1] + (unlocked ? "" : " · unlocks at bond level " + LifeRules.Required(id).ToString()), delegate { Play(capture); });
+                var moment = Button(LifeRules.MomentNames[id - 1] + (unlocked ? "" : " · unlocks at bond level " + LifeRules.Required(id)), delegate { Play(capture); });
                 moment.Enabled = unlocked;
                 page.Controls.Add(moment);
             }
@@ -320,7 +320,7 @@ namespace ZalveRia
             double width = 310 * Art.Dpi * h.HomeSize / 100.0;
             double height = width * 300.0 / 480.0;
             double[] bounds = LifeRules.HomeBounds(area.Left, area.Top, area.Right, area.Bottom, width, height, h.HomeX, h.HomeY);
-            string key = h.HomePlaced.ToString() + ":" + SoftTheme.Halloween.ToString() + ":" + bounds[0].ToString() + ":" + bounds[1].ToString() + ":" + bounds[2].ToString() + ":" + bounds[3].ToString() + ":" + pair.Settings.OnTop.ToString();
+            string key = h.HomePlaced + ":" + SoftTheme.Halloween + ":" + bounds[0] + ":" + bounds[1] + ":" + bounds[2] + ":" + bounds[3] + ":" + pair.Settings.OnTop;
             // Skips the work when nothing that affects layout has changed. While dragging it
             // always runs, but the position is left where the mouse put it.
             if (!dragging && Visible && key == lastKey) return;

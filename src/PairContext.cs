@@ -625,25 +625,25 @@ internal sealed class PairContext : ApplicationContext {
         ToolStripMenuItem title = new ToolStripMenuItem("Felix + Ravi  2.1.0"); title.Enabled = false; menu.Items.Add(title);
         menu.Items.Add(new ToolStripSeparator());
         Action<string, Action> add = delegate(string text, Action action) { menu.Items.Add(text, null, delegate { action(); }); };
-        add("Overview...", new Action(OpenOverview));
+        add("Overview...", OpenOverview);
         ToolStripMenuItem wallet = new ToolStripMenuItem("Wallet + daily reward..."); wallet.Click += delegate { OpenWallet(); }; menu.Items.Add(wallet);
         // Opening refreshes the balance and lock states each time, so one menu built at startup
         // stays current.
         menu.Opening += delegate { EconomyState state = Economy.Snapshot(); wallet.Text = "Wallet: " + state.Balance.ToString("N0") + " " + state.Currency + "..."; };
         add("Expressions + weather...", delegate { Dialog(delegate { using (ExpressionPanel panel = new ExpressionPanel(this)) panel.ShowDialog(); }); });
-        add("Minigames...", new Action(OpenArcade));
-        add("Halloween + theme toggle...", new Action(OpenHalloween));
-        add("Their interactive room...", new Action(OpenRoom));
+        add("Minigames...", OpenArcade);
+        add("Halloween + theme toggle...", OpenHalloween);
+        add("Their interactive room...", OpenRoom);
         add("Room colors + sounds...", delegate { Dialog(delegate { using (ExtraPanel panel = new ExtraPanel()) panel.ShowDialog(); }); });
         add("Roll a ball together", delegate { StartRoutine(6); });
         add("Share a plushie", delegate { StartRoutine(7); });
-        add("Comfort settings...", new Action(OpenComfort));
-        add("Move / back up progress...", new Action(OpenTransfer));
-        add("Account + cloud saves...", new Action(OpenAccount));
+        add("Comfort settings...", OpenComfort);
+        add("Move / back up progress...", OpenTransfer);
+        add("Account + cloud saves...", OpenAccount);
         add("Their bond + moods...", delegate { OpenLife(false); });
         add("Their home corner...", delegate { OpenLife(true); });
-        add("Shop + closet...", new Action(OpenShop));
-        add("Their scrapbook...", new Action(OpenScrapbook));
+        add("Shop + closet...", OpenShop);
+        add("Their scrapbook...", OpenScrapbook);
         add("App reactions...", delegate { OpenPanel(true); });
         menu.Items.Add(new ToolStripSeparator());
         if (buddy != null) {
