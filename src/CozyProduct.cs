@@ -1,6 +1,3 @@
-using System.Windows.Forms;
-using Microsoft.Win32;
-
 namespace ZalveRia {
   /// <summary>
   /// Sends a request body to a route with a method and an access value, and returns the decoded

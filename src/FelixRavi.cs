@@ -79,9 +79,7 @@ namespace ZalveRia {
 }
 namespace ZalveRia {
     using System;
-    using System.Runtime.InteropServices;
     using System.Text;
-    using System.Web.Script.Serialization;
     using System.Windows.Forms;
     internal static class ExpressionRules {
         internal static readonly string[] Names = {"Automatic","Soft smile","Shy blush","Little pout","Surprised","Sleepy smile","Side-eye","Giggle","Wink"};

@@ -1,7 +1,3 @@
-using System.Windows.Forms;
-using System.Web.UI;
-using System.Web.Script.Serialization;
-
 namespace ZalveRia
 {
     internal sealed class StoryPage

@@ -1,9 +1,7 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Threading;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace ZalveRia {
   /// <summary>
