@@ -19,7 +19,7 @@ namespace ZalveRia
         private string outfit, accessory;
         internal bool ReturnToPair;
 
-        private readonly Color ink = SoftTheme.Ink, muted = SoftTheme.Muted, purple = SoftTheme.Accent;
+        private readonly Color ink = SoftTheme.Ink, muted = SoftTheme.Muted, accent = SoftTheme.Accent;
 
         internal ShopPanel(PairContext context)
         {
@@ -77,7 +77,7 @@ namespace ZalveRia
             };
             Add(stack, preview);
             description = Label("", 10, false); Add(stack, description);
-            status = Label("", 9, false); status.ForeColor = purple; Add(stack, status);
+            status = Label("", 9, false); status.ForeColor = accent; Add(stack, status);
             wear = Button("Choose an item", true, Wear); Add(stack, wear);
             Add(stack, Label("Wear one outfit and one accessory each. Outfits and accessories animate with the pair.", 9, false));
             // The preview image is created here, not by the designer, so it is disposed when the

@@ -46,7 +46,7 @@ namespace ZalveRia {
             get { return Hex(Halloween ? "#C9B697" : Dark ? "#C0C7D2" : "#3F4248"); }
         }
 
-        internal static Color Lilac
+        internal static Color Tint
         {
             get { return Hex(Halloween ? "#45232D" : Dark ? "#333E51" : "#D0D7E0"); }
         }

@@ -12,7 +12,7 @@ namespace ZalveRia
         private readonly List<Image> portraits = new List<Image>();
         private readonly List<OverviewCard> statusCards = new List<OverviewCard>();
         private readonly ToolTip statusTip = new ToolTip { AutoPopDelay = 15000 };
-        private Color ink = SoftTheme.Ink, muted = SoftTheme.Muted, purple = SoftTheme.Accent, soft = SoftTheme.Lilac;
+        private Color ink = SoftTheme.Ink, muted = SoftTheme.Muted, accent = SoftTheme.Accent, tint = SoftTheme.Tint;
         private readonly Panel viewport;
         private readonly List<Label> rewardLabels = new List<Label>();
         private readonly Timer refreshTimer;
@@ -189,12 +189,12 @@ namespace ZalveRia
         private static void Add(TableLayoutPanel root, Control control) { int row = root.RowCount++; root.RowStyles.Add(new RowStyle(SizeType.AutoSize)); root.Controls.Add(control, 0, row); }
         private OverviewCard Card(bool tinted)
         {
-            return new OverviewCard { Fill = tinted ? soft : SoftTheme.Surface, Padding = new Padding(14), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 12) };
+            return new OverviewCard { Fill = tinted ? tint : SoftTheme.Surface, Padding = new Padding(14), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 12) };
         }
         private static TableLayoutPanel Grid() { return new TableLayoutPanel { ColumnCount = 2, RowCount = 0, AutoSize = true, Dock = DockStyle.Top, Margin = Padding.Empty, BackColor = Color.Transparent, ColumnStyles = { new ColumnStyle(SizeType.Percent, 50), new ColumnStyle(SizeType.Percent, 50) } }; }
         private void ShowPage(int index)
         {
-            ink = SoftTheme.Ink; muted = SoftTheme.Muted; purple = SoftTheme.Accent; soft = SoftTheme.Lilac; BackColor = SoftTheme.Paper; viewport.BackColor = BackColor; selected = index;
+            ink = SoftTheme.Ink; muted = SoftTheme.Muted; accent = SoftTheme.Accent; tint = SoftTheme.Tint; BackColor = SoftTheme.Paper; viewport.BackColor = BackColor; selected = index;
             // The cached controls belong to the page being torn down. Clearing them lets
             // RefreshOverview skip any section the new page does not contain, through its null
             // checks.
@@ -227,7 +227,7 @@ namespace ZalveRia
             felixPortrait = new PixelPictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, AccessibleName = "Felix" };
             raviPortrait = new PixelPictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, AccessibleName = "Ravi" };
             portraits.Controls.Add(felixPortrait, 0, 0); portraits.Controls.Add(raviPortrait, 1, 0); Add(left, portraits);
-            pairStatus = Label("", 10, purple, true); Add(left, pairStatus);
+            pairStatus = Label("", 10, accent, true); Add(left, pairStatus);
             OverviewButton see = Button("See the pair", true, () => { pair.Reveal(); Close(); }); Add(left, see);
             hide = Button("Hide companions", false, () => { pair.HidePair(); RefreshOverview(); }); Add(left, hide);
             Add(left, Label("Click to pet · Drag to move · Right-click for their menu", 9, muted, false));
@@ -277,7 +277,7 @@ namespace ZalveRia
                 // details is indexed by the moment's position, so it needs at least as many
                 // entries as Book.Items.
                 Add(box, Label(moment.Label, 14, ink, true)); Add(box, Label(details[i], 10, muted, false));
-                Label reward = Label("", 9, purple, true); rewardLabels.Add(reward); Add(box, reward);
+                Label reward = Label("", 9, accent, true); rewardLabels.Add(reward); Add(box, reward);
                 int id = moment.Id; OverviewButton choose = Button("Choose this moment", false, () => { pair.Meet(id, Screen.FromControl(this)); Close(); });
                 // A moment can be chosen only once the bond level unlocks its id.
                 choose.Enabled = LifeRules.Unlocked(pair.Economy.Snapshot().Interactions, id);
@@ -336,7 +336,7 @@ namespace ZalveRia
             actions.RowCount = 1; actions.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             OverviewCard left = Card(false); left.Margin = new Padding(0, 0, 7, 12);
             TableLayoutPanel box = Stack(); left.Controls.Add(box);
-            Add(box, Label("A PLACE FOR TWO", 9, purple, true));
+            Add(box, Label("A PLACE FOR TWO", 9, accent, true));
             bondSummary = Label("", 11, ink, true); Add(box, bondSummary);
             Add(box, Label("NEW IN 2.0 · arrange furniture, keep memories and play The Last Cushion.", 10, muted, false));
             Add(box, Button("Episode 1 · play / resume", true, delegate { using (HomeLifePanel panel = new HomeLifePanel(pair, true)) panel.ShowDialog(this); RefreshOverview(); }));
@@ -347,7 +347,7 @@ namespace ZalveRia
             actions.Controls.Add(left, 0, 0);
             OverviewCard right = Card(false); right.Margin = new Padding(7, 0, 0, 12);
             TableLayoutPanel rightBox = Stack(); right.Controls.Add(rightBox);
-            Add(rightBox, Label("CANDLELIT SECRETS · 2.1", 9, purple, true));
+            Add(rightBox, Label("CANDLELIT SECRETS · 2.1", 9, accent, true));
             Add(rightBox, Label("A quiet mystery, together.", 16, ink, true));
             Add(rightBox, Label("New costumes, room clues, quests, a story and Candle Circuit.", 10, muted, false));
             Add(rightBox, Button("Open the arcade", true, delegate { pair.OpenArcade(); RefreshOverview(); }));
