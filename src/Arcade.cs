@@ -20,7 +20,7 @@ namespace ZalveRia
         /// <summary>
         /// Sequence game only: 0 while the pattern plays, 1 while waiting for input.
         /// </summary>
-        internal int State;      // Simon: 0 showing, 1 waiting.
+        internal int State;
         internal int SequenceInput;
         internal int DropCount;
         internal bool Finished;
