@@ -70,8 +70,8 @@ namespace ZalveRia {
                     // gets its own mood-based portrait instead.
                     int portrait = face == 0 ? Portrait(s, who) : face;
                     Draw(g, actor, portrait, 0, 0, destination);
-                    int cos = who == 0 ? s.Life.FelixCostume : s.Life.RaviCostume;
-                    if (cos > 0) using (Image ensemble = Image.FromFile(Wardrobe.CostumeAtlas(actor, cos))) g.DrawImage(ensemble, destination, new Rectangle(0, 0, 256, 256), GraphicsUnit.Pixel);
+                    int costume = who == 0 ? s.Life.FelixCostume : s.Life.RaviCostume;
+                    if (costume > 0) using (Image ensemble = Image.FromFile(Wardrobe.CostumeAtlas(actor, costume))) g.DrawImage(ensemble, destination, new Rectangle(0, 0, 256, 256), GraphicsUnit.Pixel);
                     if (accessory != "none") using (Image add = Image.FromFile(Wardrobe.AccessoryAtlas(actor, accessory)))
                         g.DrawImage(add, destination, new Rectangle(0, 0, 256, 256), GraphicsUnit.Pixel);
                 }
