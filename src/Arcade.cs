@@ -424,7 +424,7 @@ namespace ZalveRia
                 long candy = pair.Economy.CompleteGame(token, g.Id, g.Score);
                 pair.RefreshLife();
                 status.Text = (g.Won ? "Lovely playing! " : "A little practice for next time. ") +
-                    (candy < 0 ? "This round was already saved." : "+" + candy + " Candy · Wallet: " + pair.Life.Life.Candy);
+                    (candy < 0 ? "This round was already saved." : "+" + candy + " Candy · Wallet: " + pair.State.Life.Candy);
             }
             catch (Exception e) { status.Text = "Couldn't save this result: " + e.Message + " Use Save finished result to retry."; }
         }

@@ -135,7 +135,7 @@ namespace ZalveRia
             double bottom = Y + Height, center = X + Width / 2.0;
             // The life sizes are percentages; for example 0.82 x DPI 1.0 x ratio 1.0 x 90 / 100
             // gives a scale of 0.738.
-            Scale = SizeFactors[owner.Settings.Size] * Art.Dpi * relativeSize * (owner.Life == null ? 1.0 : ((Name == "Felix" ? owner.Life.Life.FelixSize : owner.Life.Life.RaviSize) / 100.0));
+            Scale = SizeFactors[owner.Settings.Size] * Art.Dpi * relativeSize * (owner.State == null ? 1.0 : ((Name == "Felix" ? owner.State.Life.FelixSize : owner.State.Life.RaviSize) / 100.0));
             // The drawing canvas is 256 x 330 units before scaling, which is a 256 px frame plus
             // 64 px for the bubble above and the name below.
             Size = new Size((int)Math.Ceiling(256 * Scale), (int)Math.Ceiling(330 * Scale));
@@ -216,9 +216,9 @@ namespace ZalveRia
                 {
                     nextGesture = now + 24 + owner.Random.NextDouble() * 18;
                     int affectionMood = owner.MoodFor(this);
-                    if (owner.Life.Life.HalloweenEnabled && owner.Life.Life.EventMood > 0)
+                    if (owner.State.Life.HalloweenEnabled && owner.State.Life.EventMood > 0)
                     {
-                        int gesture = owner.Life.Life.EventMood;
+                        int gesture = owner.State.Life.EventMood;
                         SetMood(gesture == 1 ? Mood.Happy : Mood.Idle, 3.2);
                         Say(FestivalRules.IdleLine(Name == "Felix" ? 0 : 1, gesture), 3.2);
                     }

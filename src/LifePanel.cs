@@ -311,7 +311,7 @@ namespace ZalveRia
 
         internal void Sync(bool allow)
         {
-            LifeState h = pair.Life.Life;
+            LifeState h = pair.State.Life;
             // Clears the key so the next visible sync always lays the window out again.
             if (!allow || !h.HomeVisible || h.HomePlaced == 0) { lastKey = ""; Hide(); return; }
             Rectangle area = Screen.FromPoint(pair.Felix.Center).WorkingArea;
@@ -385,7 +385,7 @@ namespace ZalveRia
         {
             try
             {
-                LifeState h = pair.Life.Life;
+                LifeState h = pair.State.Life;
                 Rectangle a = Screen.FromPoint(pair.Felix.Center).WorkingArea;
                 // Converts the pixel position into 0 to 10000 units of the free travel space.
                 // Max(1, ...) avoids dividing by zero when the corner is as wide as the area.

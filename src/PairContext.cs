@@ -48,7 +48,7 @@ internal sealed class PairContext : ApplicationContext {
     private readonly ActiveApp activeApp = new ActiveApp();
     private double reactionCooldown = 8.0;
     private double nextAppPoll, nextStylePoll, nextLifePoll;
-    internal EconomyState Life;
+    internal EconomyState State;
     internal readonly HomeCorner Home;
     private ReactionRule pendingReaction;
     private double pendingReactionUntil;
@@ -61,24 +61,24 @@ internal sealed class PairContext : ApplicationContext {
     internal int SceneWeather { get { return phase == 1 ? weatherScene : -1; } }
     internal int SceneMoment { get { return phase == 1 ? meeting : 0; } }
     internal int RoutineKind { get { return phase == 1 ? routineKind : 0; } }
-    internal bool Quiet { get { return Life != null && Life.Life.QuietAnimations; } }
+    internal bool Quiet { get { return State != null && State.Life.QuietAnimations; } }
     internal int Affection { get { return phase == 1 && meeting >= 8 ? meeting : 0; } }
     /// <summary>
     /// During a meeting of type 2 the snack chosen when the scene began wins over the current saved
     /// snack, so a later change does not alter a running scene.
     /// </summary>
-    internal int CookieFlavor { get { return phase == 1 && meeting == 2 ? momentSnack : Life.Life.SnackKind; } }
-    internal int MoodFor(Buddy buddy) { return LifeRules.Mood(Life.Life, buddy == Felix ? 0 : 1, DateTime.Now.Hour, Life.Interactions); }
+    internal int CookieFlavor { get { return phase == 1 && meeting == 2 ? momentSnack : State.Life.SnackKind; } }
+    internal int MoodFor(Buddy buddy) { return LifeRules.Mood(State.Life, buddy == Felix ? 0 : 1, DateTime.Now.Hour, State.Interactions); }
     internal void RefreshLife() {
-        Life = Economy.Snapshot();
-        SoftTheme.Halloween = Life.Life.HalloweenEnabled;
-        Felix.LoadCostume(Life.Life.FelixCostume);
-        Ravi.LoadCostume(Life.Life.RaviCostume);
+        State = Economy.Snapshot();
+        SoftTheme.Halloween = State.Life.HalloweenEnabled;
+        Felix.LoadCostume(State.Life.FelixCostume);
+        Ravi.LoadCostume(State.Life.RaviCostume);
         Felix.InvalidateFrame(); Ravi.InvalidateFrame();
     }
-    private int NextLivingMoment() { return LifeRules.Pick(Life.Life, Life.Interactions, MoodFor(Felix), MoodFor(Ravi), Random.Next(), lastMoment); }
+    private int NextLivingMoment() { return LifeRules.Pick(State.Life, State.Interactions, MoodFor(Felix), MoodFor(Ravi), Random.Next(), lastMoment); }
 
-    internal int Holiday { get { return Holidays.Active(Settings.HolidaySeason, Life.Life.HalloweenEnabled); } }
+    internal int Holiday { get { return Holidays.Active(Settings.HolidaySeason, State.Life.HalloweenEnabled); } }
     internal void SetHoliday(int season, bool scarves) { Settings.HolidaySeason = season; Settings.HolidayScarves = scarves; Save(); }
     internal void StartHoliday(int season) { Meet(6, Screen.FromPoint(Felix.Center)); if (meeting == 6) holidayScene = season; }
     internal bool IsHidden { get { return hidden; } }
@@ -139,9 +139,9 @@ internal sealed class PairContext : ApplicationContext {
         if (Settings.Positioned && Valid(Settings.FelixX) && Valid(Settings.FelixY) && Valid(Settings.RaviX) && Valid(Settings.RaviY)) {
             Felix.X = Settings.FelixX; Felix.Y = Settings.FelixY; Ravi.X = Settings.RaviX; Ravi.Y = Settings.RaviY; Felix.Clamp(); Ravi.Clamp();
         }
-        Life = Economy.Snapshot();
-        SoftTheme.Halloween = Life.Life.HalloweenEnabled;
-        Felix.LoadCostume(Life.Life.FelixCostume); Ravi.LoadCostume(Life.Life.RaviCostume); Felix.ApplySize(); Ravi.ApplySize();
+        State = Economy.Snapshot();
+        SoftTheme.Halloween = State.Life.HalloweenEnabled;
+        Felix.LoadCostume(State.Life.FelixCostume); Ravi.LoadCostume(State.Life.RaviCostume); Felix.ApplySize(); Ravi.ApplySize();
         Home = new HomeCorner(this);
         progress(90, "Getting their little desktop ready");
         Felix.Show(); Ravi.Show();
@@ -243,8 +243,8 @@ internal sealed class PairContext : ApplicationContext {
                 if (!TryWeather()) {
                     // A waiting cookie starts a routine at once. Otherwise routines come at most
                     // every 80 seconds, and meetings fill the gaps.
-                    if (Life.Life.Routines && (Life.Life.CookieWaiting || now >= nextRoutine)) {
-                        StartRoutine(LifeRules.RoutinePick(Life.Life, DateTime.Now.Hour, Random.Next()));
+                    if (State.Life.Routines && (State.Life.CookieWaiting || now >= nextRoutine)) {
+                        StartRoutine(LifeRules.RoutinePick(State.Life, DateTime.Now.Hour, Random.Next()));
                         nextRoutine = now + 80;
                     } else Meet(NextLivingMoment(), Screen.FromPoint(Felix.Center));
                 }
@@ -267,7 +267,7 @@ internal sealed class PairContext : ApplicationContext {
         // The sources are tried in order: Halloween lines 1 time in 3 when enabled, remembered
         // lines 1 time in 4, then the general pool. lastChatter is passed to each to avoid
         // repeating the previous line.
-        ChatterLine line = Life.Life.HalloweenEnabled && Random.Next(3) == 0 ? ChatterRules.Candlelit(Life.Life, starter, Random.Next(), lastChatter) : null;
+        ChatterLine line = State.Life.HalloweenEnabled && Random.Next(3) == 0 ? ChatterRules.Candlelit(State.Life, starter, Random.Next(), lastChatter) : null;
         if (line == null) line = Holidays.Idle(Holiday, starter, Random, lastChatter);
         if (line == null)
             line = Random.Next(4) == 0 ? ChatterRules.Remember(Economy.Snapshot().Life, starter, Random.Next(), lastChatter) : null;
@@ -378,7 +378,7 @@ internal sealed class PairContext : ApplicationContext {
         first.Say(line.First, 3.55); second.QueueSpeech(line.Second, 3.8, 3.55);
         Felix.NextWalk = Ravi.NextWalk = Now + 12; reactionCooldown = Now + 12;
     }
-    internal bool Pinned(Buddy b) { return b == Felix ? Life.Life.PinFelix : Life.Life.PinRavi; }
+    internal bool Pinned(Buddy b) { return b == Felix ? State.Life.PinFelix : State.Life.PinRavi; }
     internal int[] AnchorFor(Buddy b) {
         Rectangle area = Screen.FromPoint(b.Center).WorkingArea;
         // Anchors are stored as 0..10000 fractions of the free travel. For example, in a 1920-wide
@@ -389,7 +389,7 @@ internal sealed class PairContext : ApplicationContext {
     }
     internal double[] PinTarget(Buddy b) {
         Rectangle area = Screen.FromPoint(b.Center).WorkingArea;
-        LifeState life = Life.Life; int x = b == Felix ? life.FelixAnchorX : life.RaviAnchorX, y = b == Felix ? life.FelixAnchorY : life.RaviAnchorY;
+        LifeState life = State.Life; int x = b == Felix ? life.FelixAnchorX : life.RaviAnchorX, y = b == Felix ? life.FelixAnchorY : life.RaviAnchorY;
         // This is the inverse of AnchorFor, so a pin stays in the same relative spot on a monitor
         // of another size.
         return new[] { area.Left + Math.Max(0, area.Width - b.Width) * x / 10000.0,
@@ -407,7 +407,7 @@ internal sealed class PairContext : ApplicationContext {
         } catch (Exception e) { MessageBox.Show(e.Message, "Their spot"); }
     }
     internal void NoticeDrag(Buddy b) {
-        if (Quiet || !Life.Life.Routines) return;
+        if (Quiet || !State.Life.Routines) return;
         Buddy other = b == Felix ? Ravi : Felix;
         // Only a buddy within 2.5 widths notices the drag.
         if (Math.Abs(other.Center.X - b.Center.X) > Math.Max(b.Width, other.Width) * 2.5) return;
@@ -417,15 +417,15 @@ internal sealed class PairContext : ApplicationContext {
     internal void ApplyLivingControls() { CancelMoment(); RefreshLife(); Felix.ApplySize(); Ravi.ApplySize(); Felix.Clamp(); Ravi.Clamp(); Save(); }
     internal void ReloadImportedSave() {
         CancelMoment(); RefreshLife();
-        Settings.FelixOutfit = Life.FelixOutfit; Settings.RaviOutfit = Life.RaviOutfit;
-        Settings.FelixAccessory = Life.FelixAccessory; Settings.RaviAccessory = Life.RaviAccessory;
+        Settings.FelixOutfit = State.FelixOutfit; Settings.RaviOutfit = State.RaviOutfit;
+        Settings.FelixAccessory = State.FelixAccessory; Settings.RaviAccessory = State.RaviAccessory;
         Felix.LoadOutfit(Wardrobe.Normalize(Settings.FelixOutfit)); Ravi.LoadOutfit(Wardrobe.Normalize(Settings.RaviOutfit));
         Felix.LoadAccessory(Settings.FelixAccessory); Ravi.LoadAccessory(Settings.RaviAccessory);
         ApplyLivingControls();
     }
     private bool TryWeather() {
         int current = Appearance.Weather(); long sampled = Appearance.Current.Fetched;
-        if (!Life.Life.Routines || !Appearance.Current.WeatherMoments || !WeatherRules.Offer(current, sampled, lastWeatherStamp, Now, lastWeatherAt)) return false;
+        if (!State.Life.Routines || !Appearance.Current.WeatherMoments || !WeatherRules.Offer(current, sampled, lastWeatherStamp, Now, lastWeatherAt)) return false;
         StartWeather(current, false);
         // Meet can refuse, for example during a drag or before the bond unlocks. The stamp is
         // recorded only when the weather scene really started, so a refused offer can be retried.
@@ -539,7 +539,7 @@ internal sealed class PairContext : ApplicationContext {
         if (Felix.Dragging || Ravi.Dragging) return;
         RefreshLife();
         // A locked moment shows a message and leaves any current scene untouched.
-        if (!LifeRules.Unlocked(Life.Interactions, type)) {
+        if (!LifeRules.Unlocked(State.Interactions, type)) {
             MessageBox.Show("This moment unlocks at bond level " + LifeRules.Required(type) + ".", "Their bond"); return;
         }
         // Phase -1 holds 1.1 s before walking, or 0.2 s with quiet animations.
@@ -553,7 +553,7 @@ internal sealed class PairContext : ApplicationContext {
         if (Screen.FromPoint(Felix.Center).DeviceName != screen.DeviceName) { Felix.X = area.Left + 30; Felix.Y = area.Bottom - Felix.Height; }
         if (Screen.FromPoint(Ravi.Center).DeviceName != screen.DeviceName) { Ravi.X = area.Right - Ravi.Width - 30; Ravi.Y = area.Bottom - Ravi.Height; }
         double targetFelixX = Felix.X, targetFelixY = Felix.Y, targetRaviX = Ravi.X, targetRaviY = Ravi.Y;
-        LifeState layout = Life.Life;
+        LifeState layout = State.Life;
         // Moment types 3, 4 and 10 gather at the bed of a visible, placed home corner. The home is
         // at most 310*Dpi*HomeSize/100 wide, with a 480:300 ratio. At Dpi 1 and size 100 that is
         // 310 by 193.75, and the bed point sits at 61% across and 69% down.
@@ -584,7 +584,7 @@ internal sealed class PairContext : ApplicationContext {
         // first line of every scene is read here.
         var starterScenes = moment.Scenes.FindAll(delegate(MomentLine[] lines) { return lines[0].Who == (momentStarter == 0 ? "felix" : "ravi"); });
         conversation = (starterScenes.Count > 0 ? starterScenes : moment.Scenes)[Random.Next(starterScenes.Count > 0 ? starterScenes.Count : moment.Scenes.Count)];
-        string[] familiar = LifeRules.FamiliarLines(Life.Life, meeting);
+        string[] familiar = LifeRules.FamiliarLines(State.Life, meeting);
         // The two familiar lines are added only when Felix starts.
         if (familiar != null && momentStarter == 0) {
             MomentLine[] fresh = new MomentLine[conversation.Length + 2]; fresh[0] = new MomentLine { Who = "felix", Text = familiar[0] }; fresh[1] = new MomentLine { Who = "ravi", Text = familiar[1] };
@@ -593,7 +593,7 @@ internal sealed class PairContext : ApplicationContext {
         // Routine text replaces the book conversation, and weather or holiday text then replaces both. Lines
         // alternate speakers starting with momentStarter.
         if (routineKind > 0) {
-            string[] text = DialogueLines.Routine(Life.Life, routineKind, momentStarter); conversation = new MomentLine[text.Length];
+            string[] text = DialogueLines.Routine(State.Life, routineKind, momentStarter); conversation = new MomentLine[text.Length];
             for (int i = 0; i < text.Length; i++) conversation[i] = new MomentLine { Who = ((i + momentStarter) % 2 == 0 ? "felix" : "ravi"), Text = text[i] };
         }
         if (weatherScene >= 0 || holidayScene > 0) {

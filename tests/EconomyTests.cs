@@ -87,7 +87,7 @@ public class EconomyTests {
             Assert.Empty(ClosingMessages(() => buy.PerformClick()));
             life = new EconomyStore().Snapshot().Life;
             Assert.Equal(2, life.Candy); Assert.Equal(3, life.FelixCostume); Assert.Equal(8, life.EventOwned & 8);
-            Assert.Equal(3, pair.Life.Life.FelixCostume);
+            Assert.Equal(3, pair.State.Life.FelixCostume);
             Assert.True(PairContextTests.Shows(panel, "Wear this costume"));
         }
     }
