@@ -166,8 +166,8 @@ namespace ZalveRia {
     /// Skips the save when both outfits are already set.
     /// </summary>
     internal void InitializeStyles(string felix,string ravi){if(ledger.State.FelixOutfit.Length==0||ledger.State.RaviOutfit.Length==0)Mutate(delegate(){ledger.InitializeStyles(felix,ravi);return 0;});}
-    internal bool Buy(int item,int displayedPrice){return Mutate(delegate(){return ledger.Buy(item,displayedPrice,Today)?1:0;})==1;}
-    internal bool Equip(int who,string outfit,string accessory){return Mutate(delegate(){return ledger.Equip(who,outfit,accessory,Today)?1:0;})==1;}
+    internal bool Buy(int item,int displayedPrice){return Mutate(delegate(){return ledger.Buy(item,displayedPrice,Today)?(long)1:(long)0;})==1;}
+    internal bool Equip(int who,string outfit,string accessory){return Mutate(delegate(){return ledger.Equip(who,outfit,accessory,Today)?(long)1:(long)0;})==1;}
     /// <summary>
     /// Buy and Equip share one Mutate. If Equip throws, the purchase is rolled back too.
     /// </summary>
@@ -179,7 +179,7 @@ namespace ZalveRia {
     internal void ConfigureAll(string token,string name,int interaction,int daily,int mask,bool enabled,long balance,bool reset,int[] prices,int available,int grants){Owner.Require(token);Mutate(delegate(){Owner.Require(token);ledger.Configure(name,interaction,daily,mask,enabled,balance,reset);ledger.ConfigureShop(prices,available,grants);return 0;});}
     internal void SetLife(int felixMode,int raviMode,int snack,bool spontaneous){Mutate(delegate(){ledger.SetLife(felixMode,raviMode,snack,spontaneous);return 0;});}
     internal void SetHome(bool visible,int placed,int x,int y,int size){Mutate(delegate(){ledger.SetHome(visible,placed,x,y,size);return 0;});}
-    internal bool BuyHome(int item,int price){return Mutate(delegate(){return ledger.BuyHome(item,price,Today)?1:0;})==1;}
+    internal bool BuyHome(int item,int price){return Mutate(delegate(){return ledger.BuyHome(item,price,Today)?(long)1:(long)0;})==1;}
     internal void ConfigureAll(string token,string name,int interaction,int daily,int mask,bool enabled,long balance,bool reset,int[] prices,int available,int grants,int[] homePrices,int homeAvailable,int homeGrants){Owner.Require(token);Mutate(delegate(){Owner.Require(token);ledger.Configure(name,interaction,daily,mask,enabled,balance,reset);ledger.ConfigureShop(prices,available,grants);ledger.ConfigureHome(homePrices,homeAvailable,homeGrants);return 0;});}
   }
   /// <summary>
